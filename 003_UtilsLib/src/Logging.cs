@@ -31,6 +31,24 @@ namespace UtilsLib
 		Group4			= (1 << 15),
 
 		/// <summary>
+		/// Other names of the categories above, as the other libraries use them.
+		/// </summary>
+		ERROR			= Error,
+		CHYBA			= Error,
+		INTERNAL_ERROR		= Error,
+		WARNING			= Normal,
+		COMM_TRANSMIT		= CommunicationSend,
+		COMM_TX			= CommunicationSend,
+		COMM_WRITE		= CommunicationSend,
+		COMMAND			= CommunicationSend,
+		COMM_RECEIVE		= CommunicationReceive,
+		COMM_RX			= CommunicationReceive,
+		COMM_READ		= CommunicationReceive,
+		RESPONSE		= CommunicationReceive,
+		DebugLevel2		= Verbose,
+		DebugLevel3		= Detail,
+
+		/// <summary>
 		/// Levels are preset masks: Normal holds all categories except Verbose, Detail and the four
 		/// groups.
 		/// </summary>

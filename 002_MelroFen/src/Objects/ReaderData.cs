@@ -213,7 +213,8 @@ namespace MelroFen.Objects
             AppLib.Lib.IO.XmlStore store = new AppLib.Lib.IO.XmlStore(
                 typeof(ReaderData), "GarvibexReader", null);
             ReaderData d = store.ArrayToObject(xml_data) as ReaderData;
-            d.Cards = d.Cards.RemoveDuplicates().SetRecordIds();
+            if (d != null)
+                d.Cards = d.Cards.RemoveDuplicates().SetRecordIds();
             return d;
         }
 

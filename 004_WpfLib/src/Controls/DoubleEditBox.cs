@@ -44,7 +44,7 @@ namespace WpfLib.Controls
             bool res = true;
             try
             {
-                if (type == ValidateEventType.Key)
+                if (type == ValidateEventType.Insert)
                 {
                     // A comma is turned into a dot so both decimal separators are accepted.
                     if (insert == ',')
@@ -78,11 +78,11 @@ namespace WpfLib.Controls
         {
             // Text that does not parse falls back to FreeStringValue, and the result is clamped to
             // the current range.
-            get { double res; if (!double.TryParse(Text, NumberStyles.Any, CultureInfo.InvariantCulture, out res)) res = this.FreeStringValue; return Lib.Sat(res, this.MinValue, this.MaxValue); }
+            get { double res; if (!double.TryParse(Text, NumberStyles.Any, CultureInfo.InvariantCulture, out res)) res = this.FreeStringValue; return UtilsLib.Lib.Sat(res, this.MinValue, this.MaxValue); }
             set
             {
-                double val = Lib.Sat(value, this.MinValue, this.MaxValue);
-                Text = (this.SetValueFormat != null) ? val.ToString(this.SetValueFormat) : val.ToString();
+                double val = UtilsLib.Lib.Sat(value, this.MinValue, this.MaxValue);
+                Text = (this.SetValueFormat != null) ? val.ToString(this.SetValueFormat, CultureInfo.InvariantCulture) : val.ToString(CultureInfo.InvariantCulture);
             }
         }
 

@@ -42,7 +42,7 @@ namespace WpfLib.Controls
             bool res = true;
             try
             {
-                if (type == ValidateEventType.Key)
+                if (type == ValidateEventType.Insert)
                 {
                     if (insert == '-')
                         res = (minValue < 0);
@@ -91,10 +91,10 @@ namespace WpfLib.Controls
 
         public int Value
         {
-            get { int res; if (!int.TryParse(Text, out res)) res = this.FreeStringValue; return Lib.Sat(res, this.MinValue, this.MaxValue); }
+            get { int res; if (!int.TryParse(Text, out res)) res = this.FreeStringValue; return UtilsLib.Lib.Sat(res, this.MinValue, this.MaxValue); }
             set 
             { 
-                int val = Lib.Sat(value, this.MinValue, this.MaxValue);
+                int val = UtilsLib.Lib.Sat(value, this.MinValue, this.MaxValue);
                 Text = (this.SetValueFormat != null) ? val.ToString(this.SetValueFormat) : val.ToString();
             }
         }

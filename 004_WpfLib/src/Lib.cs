@@ -69,13 +69,16 @@ namespace WpfLib
         }
 
         /// <summary>
-        /// Sets the thread's UI culture. WpfLib holds no texts of its own, so nothing is merged;
-        /// the application merges its dictionaries after this.
+        /// Sets the thread's UI culture and merges WpfLib's texts for it into dict. The keys are
+        /// the Czech texts, so only English has a dictionary. The application merges its own
+        /// dictionaries after this, so its texts win.
         /// </summary>
         public static void SetLanguageDictionary(ResourceDictionary dict, string culture)
         {
             if (!string.IsNullOrEmpty(culture))
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
+            if (culture != null && culture.StartsWith("en"))
+                MergeDictionary(dict, "/WpfLib;component/src/Properties/StringResourcesEN.xaml", UriKind.Relative);
         }
 
         /// <summary>

@@ -55,13 +55,16 @@ namespace WpfLib.Dialog
             }
         }
 
+        /// <summary>
+        /// The text key of a button; like the application's keys, these are the Czech texts.
+        /// </summary>
         private static string label(DialogButton.ButtonEvent ev)
         {
             switch (ev)
             {
-                case DialogButton.ButtonEvent.Ok: return "OK";
-                case DialogButton.ButtonEvent.Cancel: return "Cancel";
-                default: return ev.ToString();
+                case DialogButton.ButtonEvent.Cancel: return "Zrušit";
+                case DialogButton.ButtonEvent.Reset: return "Vymazat";
+                default: return "OK";
             }
         }
 

@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 
 namespace WpfLib.Dialog
@@ -32,15 +31,12 @@ namespace WpfLib.Dialog
         }
 
         /// <summary>
-        /// Without an owner the box can be shown from any thread. An owner belonging to another
-        /// thread is reached through its dispatcher.
+        /// Without an owner the box can be shown from any thread, with one only from the owner's.
         /// </summary>
         private static MessageBoxResult show(Window owner, string text, MessageBoxButton buttons, MessageBoxImage image)
         {
             if (owner == null)
                 return MessageBox.Show(text, Lib.AppTitle(), buttons, image);
-            if (!owner.Dispatcher.CheckAccess())
-                return (MessageBoxResult)owner.Dispatcher.Invoke(new Func<MessageBoxResult>(() => show(owner, text, buttons, image)));
             return MessageBox.Show(owner, text, Lib.AppTitle(), buttons, image);
         }
     }

@@ -10,7 +10,12 @@ namespace UtilsLib {
 		/// <summary>
 		/// Async receive callback
 		/// </summary>
-		public delegate void AsyncReceiveDelegate(ICommProvider sender, byte[] buffer, object state);
+		public delegate void AsyncReceiveDelegate(byte[] buffer, int count, object state);
+
+		/// <summary>
+		/// Called with the link of each client a server accepted; false rejects the client
+		/// </summary>
+		public delegate bool ServerAcceptDelegate(ICommProvider client);
 		#endregion
 	}
 
@@ -25,7 +30,8 @@ namespace UtilsLib {
 		BeforeTransmit = 4,
 		AfterTransmit = 8,
 		BeforeReceive = 16,
-		AfterReceive = 32
+		AfterReceive = 32,
+		DriverReceiveBuffer = 64
 	};
 
 	public interface ICommProvider:IConnectable {

@@ -15,9 +15,9 @@ using static FTD2XX_NET.FTDI;
 
 namespace AppLib.Lib.Comm
 {
-  using ICommProvider_Delegates;
+  using static ICommProvider_Delegates;
   using static UtilsLib.StringUtils;
-  using ISerialPort_Delegates;
+  using static ISerialPort_Delegates;
 
   /// <summary>
   /// Komunukace s FTDI zařízením

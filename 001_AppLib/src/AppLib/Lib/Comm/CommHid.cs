@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using HidLibrary;
 using UtilsLib;
-using UtilsLib.StringUtils;
+using static UtilsLib.StringUtils;
 using WpfLib;
 
 namespace AppLib.Lib.Comm
@@ -194,11 +194,11 @@ namespace AppLib.Lib.Comm
                 {
                     List<HidExtendedInfo> devInfo = new List<HidExtendedInfo>();
                     HidExtendedInfo info = new HidExtendedInfo();
-                    configParams.Get("VID", out info.VendorId);
-                    configParams.Get("PID", out info.ProductId);
-                    configParams.Get("Manufacturer", out info.Manufacturer);
-                    configParams.Get("Product", out info.Product);
-                    configParams.Get("SerialNumber", out info.SerialNumber);
+                    configParams.Get("VID", ref info.VendorId);
+                    configParams.Get("PID", ref info.ProductId);
+                    configParams.Get("Manufacturer", ref info.Manufacturer);
+                    configParams.Get("Product", ref info.Product);
+                    configParams.Get("SerialNumber", ref info.SerialNumber);
                     devInfo.Add(info);
                     // Names are matched only when at least one of manufacturer, product or serial
                     // number was configured; otherwise VID and PID alone select the device.

@@ -4,7 +4,7 @@ using System.IO.Ports;
 
 
 using UtilsLib;
-using UtilsLib.StringUtils;
+using static UtilsLib.StringUtils;
 using WpfLib;
 
 namespace AppLib.Lib.Comm

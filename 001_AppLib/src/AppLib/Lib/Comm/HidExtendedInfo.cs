@@ -1,5 +1,6 @@
 using System.IO.Ports;
 using System.Collections.Generic;
+using System.Text;
 using HidLibrary;
 
 namespace AppLib.Lib.Comm
@@ -51,9 +52,9 @@ namespace AppLib.Lib.Comm
 									// the device are not blocked while its strings are read.
 									persisted_dev.OpenDevice( DeviceMode.NonOverlapped, DeviceMode.NonOverlapped, ShareMode.ShareRead | ShareMode.ShareWrite);
 
-									persisted_dev.ReadManufacturer(out man);
-									persisted_dev.ReadProduct(out prod);
-									persisted_dev.ReadSerialNumber(out serial);
+									if (persisted_dev.ReadManufacturer(out byte[] data)) man = DeviceString(data);
+									if (persisted_dev.ReadProduct(out data)) prod = DeviceString(data);
+									if (persisted_dev.ReadSerialNumber(out data)) serial = DeviceString(data);
 
 									if ( ((srch.Manufacturer == null) || (srch.Manufacturer == man)) &&
 										((srch.Product == null) || (srch.Product == prod)) &&
@@ -110,6 +111,16 @@ namespace AppLib.Lib.Comm
 			}
 
 			return retVal;
+		}
+
+		/// <summary>
+		/// The device gives its strings in UTF-16, ended by a NUL or by the end of the data
+		/// </summary>
+		static string DeviceString(byte[] data)
+		{
+			string s = Encoding.Unicode.GetString(data);
+			int end = s.IndexOf('\0');
+			return end < 0 ? s : s.Substring(0, end);
 		}
 	}
 }

@@ -3,7 +3,7 @@ using System.Linq;
 
 using AppLib.Lib;
 using AppLib.Lib.Comm;
-using UtilsLib.StringUtils;
+using static UtilsLib.StringUtils;
 
 namespace AppLib.Lib.Protocol.Modbus
 {
@@ -169,6 +169,28 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 		public ModbusMasterProtocol(string cfg_str, bool create_provider)
 			: this(UtilsLib.StringUtils.ConfigParams.Create(cfg_str), create_provider)
 		{}
+
+		/// <summary>
+		/// Creates the link from param when create_provider is set (else the caller sets
+		/// Communication), uses the five-digit address layout and the largest counts one Modbus
+		/// request may carry; the Disable* flags are read from param where given.
+		/// </summary>
+		public ModbusMasterProtocol(ConfigParams param, bool create_provider)
+		{
+			if (create_provider)
+				Communication = new Communication(param);
+			ReceiveTimeout = 1.0;
+			addressConfig = ModbusAddressConfig.Create_FiveDigitsAddress();
+			MaxReadRegisters = 125;
+			MaxReadBits = 2000;
+			MaxWriteRegisters = 123;
+			MaxWriteBits = 1968;
+			bool flag = false;
+			if (param.Get("DisableForceMultipleCoils", ref flag)) DisableForceMultipleCoils = flag;
+			if (param.Get("DisableForceSingleCoil", ref flag)) DisableForceSingleCoil = flag;
+			if (param.Get("DisableForceMultipleRegisters", ref flag)) DisableForceMultipleRegisters = flag;
+			if (param.Get("DisableForceSingleRegister", ref flag)) DisableForceSingleRegister = flag;
+		}
 
 		/// <summary>
 		/// Returns true at once if already connected, and false when there is no Communication.

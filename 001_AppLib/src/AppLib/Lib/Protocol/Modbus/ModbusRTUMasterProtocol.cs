@@ -3,7 +3,7 @@ using System.Linq;
 
 using AppLib.Lib;
 using AppLib.Lib.Comm;
-using UtilsLib.StringUtils;
+using static UtilsLib.StringUtils;
 
 namespace AppLib.Lib.Protocol.Modbus
 {

@@ -1,5 +1,5 @@
 using System;
-using UtilsLib.StringUtils;
+using static UtilsLib.StringUtils;
 
 namespace AppLib.Lib.Protocol.Modbus
 {

@@ -45,7 +45,7 @@ namespace AppLib.Lib.Comm {
 
 		public const uint CRC8_MAXIM_START = 0x00;
 		public const uint CRC8_MAXIM_POLYNOM = 0x31;
-		public const CrcMode CRC8_MAXIM_MODE = CrcMode.CRC8;
+		public const CrcMode CRC8_MAXIM_MODE = CrcMode.CRC8 | CrcMode.Reverse;
 		public const uint CRC8_MAXIM_FINAL_XOR = 0x00;
 
 
@@ -280,7 +280,7 @@ namespace AppLib.Lib.Comm {
 		/// </summary>
 		public UInt32 Update(byte data)
 		{
-			CrcState = ((CrcState << 8) ^ (uint)CrcTab[ ((CrcState >> 8) ^ CrcBitrev[data]) & 0xFF ]);
+			CrcState = ((CrcState << 8) ^ (uint)CrcTab[ ((CrcState >> (CrcWidth - 8)) ^ CrcBitrev[data]) & 0xFF ]) & CrcMask;
 			return Result(CrcState);
 		}
 
@@ -288,7 +288,7 @@ namespace AppLib.Lib.Comm {
 		{
 			for (; length > 0; length--)
 			{
-				CrcState = ( (CrcState << 8) ^ (uint)CrcTab[((CrcState >> 8) ^ CrcBitrev[data[offset++]]) & 0xFF]);
+				CrcState = ( (CrcState << 8) ^ (uint)CrcTab[((CrcState >> (CrcWidth - 8)) ^ CrcBitrev[data[offset++]]) & 0xFF]) & CrcMask;
 			}
 
 			return Result(CrcState);

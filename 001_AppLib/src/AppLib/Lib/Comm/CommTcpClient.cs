@@ -160,33 +160,27 @@ namespace AppLib.Lib.Comm{
             ipaddress = NetUtils.GetServerIP(Server);
 
 			if (ipaddress != null) {
-				// In this branch IsConnected_ stays false and ok is never set, so line 154 clears
-				// CommSocket even after a successful connect.
-				if (CommSocket != null) {
-					//client se vytvoøil jako server => není nutné vytváøet nový socket
-					Socket s=CommSocket;
-					CommSocket = null;
-                    connect_with_timeout(ipaddress);
-					CommSocket = s;
-				} else {
+				// A socket kept by Disconnect(true) is connected again; otherwise a new one is made.
+				Socket s = CommSocket;
+				if (s == null) {
 					// InterNetwork only, so the resolved addresses must be IPv4 for the connect to
 					// succeed.
-					Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
-					CommSocket = s;
-                    try {
-                        connect_with_timeout(ipaddress);
-                    } catch(Exception ex) {
-                        // The partly created socket is forgotten so a later Connect starts fresh.
-                        // throw ex resets the stack trace of the original exception.
-                        CommSocket = null;
-                        throw ex;
-                    }
-                    // Logging is decided once per connection from Communication.CommunicationLog
-                    // and the names in LogNames.
-                    if (Communication.CanLog(this)) CommLog = true;
-                    IsConnected_ = true;
-                    ok = true;
+					s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 				}
+				CommSocket = s;
+                try {
+                    connect_with_timeout(ipaddress);
+                } catch(Exception ex) {
+                    // The closed socket is forgotten so a later Connect starts fresh.
+                    // throw ex resets the stack trace of the original exception.
+                    CommSocket = null;
+                    throw ex;
+                }
+                // Logging is decided once per connection from Communication.CommunicationLog
+                // and the names in LogNames.
+                if (Communication.CanLog(this)) CommLog = true;
+                IsConnected_ = true;
+                ok = true;
 			}
             if (ok) StartAsyncReceive();
             else CommSocket = null;
@@ -209,8 +203,7 @@ namespace AppLib.Lib.Comm{
 			bool ok = false;
 			if (IsConnected_) {
 				try {
-					// Disconnect(true) allows the socket to be reused, but Connect still creates a
-					// new socket when CommSocket is non-null only in the accepted-socket branch.
+					// Disconnect(true) keeps the socket, and the next Connect reuses it.
 					CommSocket.Disconnect(true);
 					IsConnected_ = false;
 					ok = true;

@@ -159,6 +159,7 @@ namespace AppLib.Lib.IO
             // deserialized.
             if (valid != null && !valid.Valid)
             {
+                ValidatorErrors.AddRange(valid.Errors);
                 if (ErrorMessages) ValidatorError(valid);
             }
             else
@@ -205,6 +206,7 @@ namespace AppLib.Lib.IO
                 valid = new XmlValidator(path, XsdFile, Namespace);
             if (valid != null && !valid.Valid)
             {
+                ValidatorErrors.AddRange(valid.Errors);
                 if (ErrorMessages) 
                     ValidatorError(valid);
             }

@@ -1,0 +1,146 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using AppLib.Lib.Comm;
+using UtilsLib;
+using Xunit;
+
+namespace Tests.AppLib
+{
+  public class TcpLinkTests
+  {
+    static TcpListener Listen()
+    {
+      TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+      l.Start();
+      return l;
+    }
+
+    static int PortOf(TcpListener l)
+    {
+      return ((IPEndPoint)l.LocalEndpoint).Port;
+    }
+
+    static byte[] ReadExactly(Socket s, int n)
+    {
+      byte[] b = new byte[n];
+      s.ReceiveTimeout = 5000;
+      for(int got = 0; got < n; )
+      {
+        int r = s.Receive(b, got, n - got, SocketFlags.None);
+        Assert.True(r > 0);
+        got += r;
+      }
+      return b;
+    }
+
+    [Fact]
+    public void ClientExchangesBytesAndConnectsAgainAfterDisconnect()
+    {
+      TcpListener listener = Listen();
+      try
+      {
+        Communication comm = new Communication("provider=TCP_CLIENT;host=127.0.0.1;port=" + PortOf(listener));
+        for(int round = 0; round < 2; round++)
+        {
+          Assert.True(comm.Connect());
+          Assert.True(comm.IsConnected);
+          using(Socket peer = listener.AcceptSocket())
+          {
+            comm.Transmit(new byte[] { 1, 2, 3, 4 }, 3, 1.0);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ReadExactly(peer, 3));
+
+            peer.Send(new byte[] { 10, 11 });
+            Assert.Equal(10, comm.ReceiveByte(2.0));
+            Assert.Equal(1, comm.Ready);
+            Assert.Equal(11, comm.ReceiveByte(2.0));
+            Assert.Equal(0, comm.Ready);
+            Assert.Equal(-1, comm.ReceiveByte(0.1));
+
+            peer.Send(new byte[] { 20, 21, 22 });
+            Assert.Equal(new byte[] { 20, 21, 22 }, comm.Receive(2.0));
+          }
+          Assert.True(comm.Disconnect());
+          Assert.False(comm.IsConnected);
+        }
+        Assert.True(comm.Connect());
+        comm.Dispose();
+        Assert.False(comm.IsConnected);
+        Assert.Null(comm.Receive(0.1));
+      }
+      finally
+      {
+        listener.Stop();
+      }
+    }
+
+    [Fact]
+    public void ServerHandsOverTheAcceptedLinkThatExchangesBytes()
+    {
+      TcpListener probe = Listen();
+      int port = PortOf(probe);
+      probe.Stop();
+
+      BlockingCollection<ICommProvider> accepted = new BlockingCollection<ICommProvider>();
+      using(CommTcpServer server = new CommTcpServer(port) { ServerAddress = IPAddress.Loopback })
+      {
+        server.AcceptEvent = client => { accepted.Add(client); return true; };
+        Assert.True(server.Start());
+        Assert.False(server.Start());
+        using(Communication comm = new Communication("provider=TCP_CLIENT;host=127.0.0.1;port=" + port))
+        {
+          Assert.True(comm.Connect());
+          ICommProvider link;
+          Assert.True(accepted.TryTake(out link, 5000));
+          using(link)
+          {
+            Assert.True(link.IsConnected);
+            link.Transmit(new byte[] { 5, 6 }, 2, 1.0);
+            Assert.Equal(new byte[] { 5, 6 }, comm.Receive(2.0));
+            comm.Transmit(new byte[] { 7 }, 1, 1.0);
+            Assert.Equal(new byte[] { 7 }, link.Receive(2.0));
+          }
+        }
+      }
+    }
+
+    [Fact]
+    public void AsyncReceiveHandsTheDataAndThenTheCloseToTheHandler()
+    {
+      TcpListener listener = Listen();
+      try
+      {
+        BlockingCollection<byte[]> got = new BlockingCollection<byte[]>();
+        object state = new object();
+        object seen = null;
+        using(Communication comm = new Communication("provider=TCP_CLIENT;host=127.0.0.1;port=" + PortOf(listener)))
+        {
+          comm.SetAsyncReceiveHandler((buffer, count, st) =>
+          {
+            seen = st;
+            got.Add(buffer == null ? new byte[0] : buffer.SubArray(0, count));
+          }, state);
+          comm.AsyncReceive = true;
+          Assert.True(comm.AsyncReceive);
+          Assert.True(comm.Connect());
+          using(Socket peer = listener.AcceptSocket())
+          {
+            peer.Send(new byte[] { 1, 2, 3 });
+            byte[] data;
+            Assert.True(got.TryTake(out data, 5000));
+            Assert.Equal(new byte[] { 1, 2, 3 }, data);
+            Assert.Same(state, seen);
+            peer.Shutdown(SocketShutdown.Both);
+          }
+          byte[] end;
+          Assert.True(got.TryTake(out end, 5000));
+          Assert.Empty(end);
+        }
+      }
+      finally
+      {
+        listener.Stop();
+      }
+    }
+  }
+}

@@ -452,7 +452,7 @@ namespace AppLib.Lib.Comm
     /// <returns>Přijatý obsah bufferu.</returns>
     public byte[] Receive(double timeout)
     {
-      // Returned unchanged if a read with data already queued yields nothing.
+      // Returned unchanged if a read yields nothing, also when the first byte times out.
       byte[] bytes = FreeBuff;
       uint got = 0;
 
@@ -475,7 +475,9 @@ namespace AppLib.Lib.Comm
         // only.
         FtdiException.StateTest(FT_Read(FtdiHandle, FirstChar, 1, ref got));
 
-        if (Ready > 0)
+        if (got == 0)
+          bytes = FreeBuff;
+        else if (Ready > 0)
         {
           FtdiException.StateTest(FT_Read(FtdiHandle, ReceiveBuffer, (uint)Math.Min(ReceiveBuffer.Length, Ready), ref got));
           
@@ -663,7 +665,7 @@ namespace AppLib.Lib.Comm
                           Monitor.Exit(this);
                           ReceiveHandler(ReceiveBuffer, (int)rx, ReceiveState);
                           if (CommLog)
-                            Log.Write(LogType.COMM_READ, "{0} {1}", LogName, ReceiveBuffer, Math.Min(rx, 32u));
+                            Log.Write(LogType.COMM_READ, "{0} {1}", LogName, ReceiveBuffer.ToHexadecimalString(' ', (int)rx));
                         }
                         finally
                         {

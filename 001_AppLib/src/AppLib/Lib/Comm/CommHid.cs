@@ -125,7 +125,7 @@ namespace AppLib.Lib.Comm
         {
             get
             {
-                return hidDevice?.IsConnected ?? false;
+                return hidDevice?.IsOpen ?? false;
             }
         }
         /// <summary>
@@ -137,7 +137,7 @@ namespace AppLib.Lib.Comm
             bool result = false;
             try
             {
-                if (hidDevice?.IsConnected ?? false)
+                if (hidDevice?.IsOpen ?? false)
                 {
                     hidDevice.CloseDevice();
                     result = true;
@@ -188,7 +188,7 @@ namespace AppLib.Lib.Comm
                 {
                     // Reconnecting an already chosen device skips enumeration, even if the
                     // parameters have changed since.
-                    if (!hidDevice.IsConnected) connectInternal();
+                    if (!hidDevice.IsOpen) connectInternal();
                     result = true;
                 } else  if(configParams!=null)
                 {
@@ -243,7 +243,7 @@ namespace AppLib.Lib.Comm
         /// <returns>Received bytes</returns>
         public byte[] Receive(double timeout)
         {
-            if (hidDevice?.IsConnected ?? false)
+            if (hidDevice?.IsOpen ?? false)
             {
                 if (asyncResultQueue != null)
                 {
@@ -328,7 +328,7 @@ namespace AppLib.Lib.Comm
         /// <param name="timeout">Transmit timeout</param>
         public void Transmit(byte[] buffer, int size, double timeout)
         {
-            if (hidDevice?.IsConnected ?? false)
+            if (hidDevice?.IsOpen ?? false)
             {
                 int offset = 0;
                 // Each Encode call must reduce size, or set it to zero, or this loop never ends.
@@ -349,7 +349,7 @@ namespace AppLib.Lib.Comm
         /// <summary>
         /// Flag, that provider supports async reseive tunneling
         /// </summary>
-        public bool AsyncReceiveSupport { get { return asyncEnabled; } }
+        public bool AsyncReceiveSupport { get { return false; } }
 
 
         /// <summary>
@@ -405,7 +405,7 @@ namespace AppLib.Lib.Comm
         {
             // Byte 0 is the report ID and byte 1 the payload length; the length must fit after the
             // two header bytes. Example: a 64-byte report with length 10 yields bytes 2..11.
-            if (data.Length >= 3 && (int)data[1] < data.Length - 2) return UtilsLib.Lib.SubArray(data, 2, (int)data[1]);
+            if (data.Length >= 3 && (int)data[1] <= data.Length - 2) return UtilsLib.Lib.SubArray(data, 2, (int)data[1]);
             return new byte[0];
         }
         /// <summary>
@@ -419,9 +419,9 @@ namespace AppLib.Lib.Comm
         public byte[] Encode(HidDevice device, byte[] data, ref int offset, ref int length)
         {
             byte[] res;
-            // One report carries at most the device's output report length in payload bytes.
-            // Example: 100 bytes with a length of 64 give chunks of 64 and 36.
-            int s = Math.Min(length, (int)device.Capabilities.OutputReportByteLength);
+            // One report carries at most the device's output report length less the two header
+            // bytes. Example: 100 bytes with a length of 64 give chunks of 62 and 38.
+            int s = Math.Min(length, (int)device.Capabilities.OutputReportByteLength - 2);
             if (s <= 0)
             {
                 res = new byte[0];

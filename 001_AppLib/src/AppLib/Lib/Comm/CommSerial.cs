@@ -151,8 +151,6 @@ namespace AppLib.Lib.Comm
             CommPort.Open();
             if (CommPort.IsOpen)
             {
-                // A threshold of one byte makes DataReceived fire for every byte that arrives.
-                CommPort.ReceivedBytesThreshold = 1;
                 if (Communication.CanLog(this)) CommLog = true;
                 return true;
             }
@@ -282,8 +280,9 @@ namespace AppLib.Lib.Comm
                 if (CommPort.ReadTimeout != to_ms) CommPort.ReadTimeout = to_ms;
                 int already = 0;
                 // Blocks for the first byte until the read timeout, then takes whatever is already
-                // buffered without waiting.
-                int firstByte = CommPort.BaseStream.ReadByte();
+                // buffered without waiting. A timeout leaves no byte.
+                int firstByte;
+                try { firstByte = CommPort.BaseStream.ReadByte(); } catch (TimeoutException) { firstByte = -1; }
                 if (firstByte >= 0)
                 {
                     already = 1;

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using UtilsLib;
 using WpfLib;
+using Lib = WpfLib.Lib;
 
 namespace MelroFen
 {

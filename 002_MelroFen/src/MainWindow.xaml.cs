@@ -6,6 +6,7 @@ using System.Windows.Media;
 using AppLib;
 using UtilsLib;
 using WpfLib;
+using Lib = WpfLib.Lib;
 using WpfLib.Dialog;
 using MelroFen.Objects;
 using System.Net;
@@ -163,7 +164,7 @@ namespace MelroFen
                 // The error is shown unless the file is simply missing and the caller asked not to
                 // report that. At startup, a missing file therefore falls back to empty data
                 // silently.
-                if (!((ex is FileNotFoundException) & !not_found_meeesage))
+                if (!((ex is FileNotFoundException || ex is DirectoryNotFoundException) & !not_found_meeesage))
                     Msg.Error(Lib.LStr("Soubor nelze otevřít") + "\r\n" + Lib.LStr("Chyba:") + "\r\n" + ex.Message);
             }
 
@@ -185,7 +186,7 @@ namespace MelroFen
 
                 // A missing target directory is created first, so saving into a directory that
                 // does not exist yet still succeeds.
-                if (!Directory.Exists(dname))
+                if (!string.IsNullOrEmpty(dname) && !Directory.Exists(dname))
                     Directory.CreateDirectory(dname);
 
                 // Data is written as it stands, so callers must copy the grid list into Data.Cards
@@ -577,7 +578,7 @@ namespace MelroFen
         {
             bool ret;
 
-            ret = Msg.Question_YesNo(this, Lib.LStr("Smazat kartu")+card.Name+" ("+card.HexNumber+")");
+            ret = Msg.Question_YesNo(this, Lib.LStr("Smazat kartu")+" "+card.Name+" ("+card.HexNumber+")");
 
             // The free count is refreshed at idle priority, so it runs after this handler returns
             // and the list has changed.

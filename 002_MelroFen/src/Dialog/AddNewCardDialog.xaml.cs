@@ -90,7 +90,7 @@ namespace MelroFen.Dialog
          bool result = false;
          switch (type)
          {
-            case WpfLib.Controls.FilteredEditBox.ValidateEventType.Char:
+            case WpfLib.Controls.FilteredEditBox.ValidateEventType.Insert:
                // A character is accepted only while there is room for another hex digit. Lowercase
                // a-f is changed to uppercase through the ref parameter.
                if ((BytesLen()*2) > text.Length)
@@ -102,11 +102,11 @@ namespace MelroFen.Dialog
                }
 
                break;
-            case WpfLib.Controls.FilteredEditBox.ValidateEventType.KeyDown:
+            case WpfLib.Controls.FilteredEditBox.ValidateEventType.Delete:
                result = true;
                break;
-            case WpfLib.Controls.FilteredEditBox.ValidateEventType.KeyUp:
-               // KeyUp comes after the edit, so the Ok state is checked against the new text.
+            case WpfLib.Controls.FilteredEditBox.ValidateEventType.EndOfChanges:
+               // EndOfChanges comes after the edit, so the Ok state is checked against the new text.
                validateCardNumber();
                break;
          }
@@ -119,14 +119,14 @@ namespace MelroFen.Dialog
          bool result = false;
          switch (type)
          {
-            case WpfLib.Controls.FilteredEditBox.ValidateEventType.Char:
+            case WpfLib.Controls.FilteredEditBox.ValidateEventType.Insert:
                if (((BytesLen() * 2) >= text.Length) && (insert >= '0') && (insert <= '9'))
                   result = true;
                break;
-            case WpfLib.Controls.FilteredEditBox.ValidateEventType.KeyDown:
+            case WpfLib.Controls.FilteredEditBox.ValidateEventType.Delete:
                result = true;
                break;
-            case WpfLib.Controls.FilteredEditBox.ValidateEventType.KeyUp:
+            case WpfLib.Controls.FilteredEditBox.ValidateEventType.EndOfChanges:
                int bits_len = BitsLen();
                // Valid lengths are 16 to 128 bits. Outside that range the card number cannot be
                // edited.

@@ -484,8 +484,8 @@ namespace AppLib.Lib.Protocol.Spinel
 					byte[] response = frame.ToArray();
 					// ACK codes up to ACK_RESPONSE_LIMIT are replies to requests and are queued
 					// for ReceivePacket. Higher codes (0x0C-0x0F) are unsolicited messages and go
-					// to the handler.
-					if (response[6] <= ACK_RESPONSE_LIMIT)
+					// to the handler. An ASCII reply carries its ACK as the digit at index 3.
+					if ((response[FormatPosition] == FormatAsciiByte ? response[3] - '0' : response[AckPosition]) <= ACK_RESPONSE_LIMIT)
 					{
 						lock (ResponseQueue)
 						{
@@ -577,12 +577,13 @@ namespace AppLib.Lib.Protocol.Spinel
 					if (buffer != null && buffer.Count >= 4 && buffer[FormatPosition] == FormatAsciiByte)
 					{
 						// The reply's fourth character is the ACK digit; a reply whose fourth
-						// character is not a digit counts as a failed attempt.
+						// character is not a digit counts as a failed attempt. The text from
+						// index 2 is returned without the closing CR.
 						char c = (char)buffer[3];
 						if (Char.IsDigit(c))
 						{
 							result = c - '0';
-							response = buffer.Get_String(2, buffer.Count, Encoding.ASCII);
+							response = buffer.Get_String(2, buffer.Count - 3, Encoding.ASCII);
 							break;
 						}
 					}

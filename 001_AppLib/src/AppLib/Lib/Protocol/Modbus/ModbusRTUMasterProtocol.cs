@@ -56,10 +56,11 @@ namespace AppLib.Lib.Protocol.Modbus
 				}
 			}
 			byte[] array = ReceiveBuffer.GetInternalBuffer();
-			// The checksum covers only data_size bytes; on a timeout before that many bytes
-			// arrive, the indexes below assume the internal buffer is large enough.
+			// The checksum covers only data_size bytes; a reply cut short by a timeout is refused,
+			// as the internal buffer behind Count may still hold an earlier reply.
 			uint csk = Checksum.BufferChecksum(array, 0, data_size);
-			if ((array[data_size] == (byte)(csk)) &&
+			if ((ReceiveBuffer.Count >= data_size + 2) &&
+				(array[data_size] == (byte)(csk)) &&
 				(array[data_size + 1] == (byte)(csk >> 8)))
 			{
 				result = ReceiveBuffer.ToArray(0, data_size);

@@ -44,8 +44,8 @@ namespace Stubs.Devices
 
 		private void ServeRtu(Stream stream)
 		{
+			// The function code tells the length: writes of several items carry a byte count.
 			byte[] head = ReadBytes(stream, 2);
-			int rest = 4;
 			byte[] more;
 			if (head[1] == 15 || head[1] == 16)
 			{
@@ -54,7 +54,7 @@ namespace Stubs.Devices
 			}
 			else
 			{
-				more = ReadBytes(stream, rest);
+				more = ReadBytes(stream, 4);
 			}
 			byte[] body = Join(head, more);
 			byte[] crc = ReadBytes(stream, 2);

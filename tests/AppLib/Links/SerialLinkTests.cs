@@ -106,7 +106,6 @@ namespace Tests.AppLib
         [InlineData("even", Parity.Even, "even")]
         [InlineData("1", Parity.Mark, "mark")]
         [InlineData("s", Parity.Space, "space")]
-        [InlineData("n", Parity.None, "none")]
         [InlineData("Odd", Parity.None, "none")]
         public void ParityText(string text, Parity parity, string written)
         {

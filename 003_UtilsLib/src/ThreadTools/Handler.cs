@@ -38,7 +38,7 @@ namespace UtilsLib.ThreadTools
       // Stays false unless the shutdown callback runs before the wait ends.
       bool result = false;
       YieldEvent ev = new YieldEvent(false, 20);
-      BeginShutdown(ok => { result = ok; }, timeout);
+      BeginShutdown(ok => { result = ok; ev.Set(); }, timeout);
       ev.Wait(timeout + InterruptTimeout + AbortTimeout);
       return result;
     }

@@ -16,11 +16,11 @@ namespace UtilsLib.ThreadTools
 		public override void BeginShutdown(Action<bool> shutdown_action, int timeout)
 		{
 			Tuple<int,Action<bool>> state = new Tuple<int, Action<bool>>(timeout, shutdown_action);
-			// Queued last, so messages already pending run first; it wakes any waiter on
-			// shutdown_action and then aborts its own thread.
+			// Queued last, so messages already pending run first; it wakes doShutdown, waiting on
+			// state, and then aborts its own thread.
 			Send (msg => {
-				lock(shutdown_action) {
-					Monitor.PulseAll(shutdown_action);
+				lock(state) {
+					Monitor.PulseAll(state);
 				}
 				Thread.CurrentThread.Abort();
 				return null;

@@ -61,6 +61,7 @@ namespace UtilsLib.ThreadTools
 			this.thread = Thread.CurrentThread;
 			while (!abort) {
 				ProcessMessages();
+				if (abort) break;
 				int timeout = NextTimeout;
 				messageEvent.Wait(timeout);
 				// Reset after waking so the next Wait blocks until a new message or wait-time

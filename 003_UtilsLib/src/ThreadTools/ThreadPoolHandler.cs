@@ -73,14 +73,15 @@ namespace UtilsLib.ThreadTools
 			lock( sht ) {
 				int cnt = sht.Item1;
 				// First wait gives the shutdown message the timeout to pulse; if it did not, the
-				// processing thread is aborted and a second wait of the same length decides the
-				// reported result.
-				bool rsp = Monitor.Wait(sht,cnt);
+				// processing thread is aborted and a second wait of the same length gives the
+				// message a last chance. A message no longer queued has already pulsed or waits for
+				// this lock.
+				bool rsp = !IsWaiting(sht) || Monitor.Wait(sht,cnt);
 				Thread pt = processThread;
 				if( ! rsp && pt != null ) {
 					AbortableThread.AsyncThreadAbort(pt,InterruptTimeout,AbortTimeout,null);
 				}
-				sht.Item2(Monitor.Wait(sht,cnt));
+				sht.Item2(rsp || Monitor.Wait(sht,cnt));
 			}
 		}
 
@@ -89,10 +90,9 @@ namespace UtilsLib.ThreadTools
 			Tuple<int,Action<bool>> wobj = new Tuple<int,Action<bool>>(timeout,shutdown_action);
 			Send(msg =>
 			     {
-						// Pulses the delegate object; doShutdown waits on the tuple, so the two
-						// monitors differ.
-						lock( shutdown_action ) {
-							Monitor.PulseAll(shutdown_action);
+						// Wakes doShutdown, which waits on the tuple.
+						lock( wobj ) {
+							Monitor.PulseAll(wobj);
 						}
 						Thread.CurrentThread.Abort();
 						return null;
@@ -120,8 +120,7 @@ namespace UtilsLib.ThreadTools
 							break;
 						}
 						hdlr.processThread = Thread.CurrentThread;
-						hdlr.ProcessMessages();
-						hdlr.processThread = null;
+						try { hdlr.ProcessMessages(); } finally { hdlr.processThread = null; }
 					} finally {
 						hdlr.working.Unlock(lk);
 					}

@@ -96,8 +96,8 @@ public class GlobalString
       }
       else
       {
-        // A '[' followed by anything other than '$' resets the pair, so "[[$" still finds the '['
-        // at index 1 and returns 1.
+        // A '[' followed by anything other than '$' resets the pair, so the escaped "[[$" is not
+        // an opener.
         if(str[i]=='[') backl=true;
       }
     }
@@ -151,7 +151,7 @@ public class GlobalString
     int i = GetOpenBrace(value, 0);
     int last_end = 0;
 
-    if(i<0) return value;
+    if(i<0) return value.Replace("[[", "[");
 
     StringBuilder builder = new StringBuilder(value.Length + 16);
 
@@ -171,9 +171,8 @@ public class GlobalString
       int start = i+2;
       while(start < last_end && char.IsWhiteSpace(value[start])) start++;
 
-      // If only whitespace follows "[$" up to the end of the string, start equals value.Length and
-      // this index throws. A macro whose name does not start with a letter produces no output.
-      if(char.IsLetter(value[start]))
+      // A macro whose name does not start with a letter produces no output.
+      if(start < last_end && char.IsLetter(value[start]))
       {
         int end = start;
         while(end < last_end && char.IsLetterOrDigit(value[end])) end++;
@@ -201,7 +200,7 @@ public class GlobalString
           {
             // Whatever follows the name is used as a format specifier for the value, e.g. "[$n
             // :D4]" with n=7 builds "{0:D4}" and gives "0007".
-            string s = "{0" + value.Substring(start, last_end - start)+"}";
+            string s = "{0" + value.Substring(start, last_end - start).TrimStart('[')+"}";
             builder.AppendFormat(s, par);
           }
           else
@@ -258,7 +257,7 @@ public class GlobalString
                   // unquoted parameter
                   end = start;
 
-                  while(end < last_end && (!char.IsWhiteSpace(value[end]) && value[end] != ']')) end++;
+                  while(end < last_end && (!char.IsWhiteSpace(value[end]) && value[end] != '[')) end++;
 
                   if(end > start)
                   {
@@ -274,7 +273,7 @@ public class GlobalString
             string s = function(par_list);
             if(start < last_end)
             {
-              string s2 = "{0" + value.Substring(start, last_end - start)+"}";
+              string s2 = "{0" + value.Substring(start, last_end - start).TrimStart('[')+"}";
               builder.AppendFormat(s2, s);
             }
             else
@@ -790,7 +789,7 @@ public static class Log
 
   public static void DebugAssert(Exception ex)
   {
-    if(ex != null && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) != (int)LogType.Assert)
+    if(ex != null && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) == (int)LogType.Assert)
     {
       // Log & show assertion
       Write(ex);
@@ -957,7 +956,7 @@ public static class StringUtils
       {
         // After RemoveAt, i is not stepped back, so two adjacent matching entries would leave the
         // second.
-        if(string.Equals(LinearList[i], key, StringComparison.OrdinalIgnoreCase))
+        if(GetKey(LinearList[i]) == key)
         {
           LinearList.RemoveAt(i);
         }
@@ -1182,9 +1181,8 @@ public static class StringUtils
           if(first) first = false;
           else sb.Append(';');
 
-          // Quotes only when '"' appears after position 0; a value starting with a quote, or
-          // containing ';', is written bare and does not round-trip through DecodeConfigString.
-          if(value.IndexOf('"') > 0)
+          // Quotes a value holding '"' or ';' so it round-trips through DecodeConfigString.
+          if(value.IndexOfAny(new char[] { '"', ';' }) >= 0)
             sb.AppendFormat("{0}=\"{1}\"", k, value.Replace("\"", "\"\""));
           else
             sb.AppendFormat("{0}={1}", k, value);

@@ -99,5 +99,14 @@ namespace MelroFen
 
             new MainWindow().Show();
         }
+
+        /// <summary>
+        /// Konec aplikace: knihovny se ukonci v opacnem poradi nez v Init
+        /// </summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            AppLib.AppLib.Exit();
+            base.OnExit(e);
+        }
     }
 }

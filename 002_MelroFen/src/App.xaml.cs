@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using UtilsLib;
 using WpfLib;
+using Lib = WpfLib.Lib;
 
 namespace MelroFen
 {
@@ -97,6 +98,15 @@ namespace MelroFen
             LStr("Id indexu karty");
 
             new MainWindow().Show();
+        }
+
+        /// <summary>
+        /// Konec aplikace: knihovny se ukonci v opacnem poradi nez v Init
+        /// </summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            AppLib.AppLib.Exit();
+            base.OnExit(e);
         }
     }
 }

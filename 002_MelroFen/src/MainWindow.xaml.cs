@@ -156,8 +156,11 @@ namespace MelroFen
                 ret = ReaderData.CreateFromXml(File.ReadAllBytes(fname));
                 // The remembered file name changes only after a successful read. After a failed
                 // open, the previous file stays current and is the one saved on close.
-                Setup.Default.FileName = fname;
-                UpdateAppTitle(fname);
+                if (ret != null)
+                {
+                    Setup.Default.FileName = fname;
+                    UpdateAppTitle(fname);
+                }
             }
             catch (Exception ex)
             {

@@ -8,7 +8,8 @@ namespace UtilsLib
 /// Growable byte buffer holding Count bytes, with a write position (Write puts bytes there and
 /// moves it on) and a read position (the Read_* methods take bytes from there and move it on).
 /// The indexer and the Get_* methods read at an absolute position and leave both positions.
-/// The plain multi-byte readers are little-endian, the _BE ones big-endian.
+/// The plain Read_* readers are little-endian, the _BE ones and Get_* (the Modbus TCP header)
+/// big-endian.
 /// </summary>
 public class ByteBuffer : ICloneable
 {
@@ -23,12 +24,12 @@ public class ByteBuffer : ICloneable
   }
 
   /// <summary>
-  /// The array becomes the content (Count = data.Length, both positions 0, so a Write
-  /// overwrites it from the start); with attach it is kept as the buffer itself, else copied.
+  /// The array itself becomes the content (Count = data.Length, both positions 0, so a Write
+  /// overwrites it from the start).
   /// </summary>
   public ByteBuffer(byte[] data, bool attach)
   {
-    Buffer = attach ? data : (byte[])data.Clone();
+    Buffer = data;
     Count_ = data.Length;
   }
 
@@ -238,12 +239,12 @@ public class ByteBuffer : ICloneable
 
   public short Get_Int16(int index)
   {
-    return (short)GetUInt(index, 2, false);
+    return (short)GetUInt(index, 2, true);
   }
 
   public ushort Get_UInt16(int index)
   {
-    return (ushort)GetUInt(index, 2, false);
+    return (ushort)GetUInt(index, 2, true);
   }
 
   public string Get_String(int index, int count, Encoding encoding)

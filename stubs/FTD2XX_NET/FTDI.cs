@@ -38,16 +38,6 @@ namespace FTD2XX_NET
 		/// </summary>
 		public enum FT_DEVICE : uint
 		{
-			FT_DEVICE_BM = 0,
-			FT_DEVICE_AM,
-			FT_DEVICE_100AX,
-			FT_DEVICE_UNKNOWN,
-			FT_DEVICE_2232,
-			FT_DEVICE_232R,
-			FT_DEVICE_2232H,
-			FT_DEVICE_4232H,
-			FT_DEVICE_232H,
-			FT_DEVICE_X_SERIES
 		}
 
 		/// <summary>

@@ -117,13 +117,6 @@ int FT_GetDeviceInfoDetail(uint32_t index, uint32_t *flags, uint32_t *type, uint
   return st;
 }
 
-int FT_Open(uint32_t index, void **handle)
-{
-  int st = FT_DEVICE_NOT_FOUND;
-  LOCKED(if (index < dev_count) st = open_dev(&devs[index], handle));
-  return st;
-}
-
 /* The first argument is a string, or with FT_OPEN_BY_LOCATION the location number itself. */
 int FT_OpenEx(void *arg, uint32_t flags, void **handle)
 {

@@ -59,7 +59,6 @@ namespace Tests.AppLib
 			using (var slave = new ModbusSlave(ModbusSlave.Framing.Rtu))
 			using (var m = Master(slave))
 			{
-				m.AddressConfig = ModbusAddressConfig.Create_FiveDigitsAddress();
 				slave.Coils[4] = true;
 				slave.DiscreteInputs[9] = true;
 				slave.InputRegisters[2] = 77;
@@ -98,7 +97,6 @@ namespace Tests.AppLib
 			using (var slave = new ModbusSlave(ModbusSlave.Framing.Tcp))
 			using (var m = Master(slave))
 			{
-				m.AddressConfig = ModbusAddressConfig.Create_FiveDigitsAddress();
 				for (int i = 0; i < 300; i++) slave.InputRegisters[i] = (ushort)(i + 1);
 				slave.DiscreteInputs[2100] = true;
 				ushort[] regs;
@@ -117,9 +115,12 @@ namespace Tests.AppLib
 				Assert.Equal(values, slave.HoldingRegisters.Take(300));
 				Assert.Equal(286, slave.Coils.Take(2000).Count(c => c));
 
-				// With multiple writes disabled every register goes in its own request.
-				m.DisableForceMultipleRegisters = true;
-				Assert.True(m.SetRegister(1, 40501, new ushort[] { 8, 9, 10 }));
+				// With multiple writes disabled in the settings every register goes in its own request.
+				using (var single = new ModbusTCPMasterProtocol(slave.Config + ";DisableForceMultipleRegisters=true"))
+				{
+					Assert.True(single.Connect());
+					Assert.True(single.SetRegister(1, 40501, new ushort[] { 8, 9, 10 }));
+				}
 				Assert.Equal(requests + 13, slave.Requests);
 				Assert.Equal(new ushort[] { 8, 9, 10 }, slave.HoldingRegisters.Skip(500).Take(3).ToArray());
 			}

@@ -665,7 +665,7 @@ namespace AppLib.Lib.Comm
                           Monitor.Exit(this);
                           ReceiveHandler(ReceiveBuffer, (int)rx, ReceiveState);
                           if (CommLog)
-                            Log.Write(LogType.COMM_READ, "{0} {1}", LogName, ReceiveBuffer.ToHexadecimalString(' ', (int)rx));
+                            Log.Write(LogType.COMM_READ, "{0} {1}", LogName, ReceiveBuffer.ToHexadecimalString(' ', (int)Math.Min(rx, 32u)));
                         }
                         finally
                         {

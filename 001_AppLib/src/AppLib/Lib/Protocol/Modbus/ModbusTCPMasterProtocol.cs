@@ -54,13 +54,13 @@ namespace AppLib.Lib.Protocol.Modbus
 				if (write_index >= 6)
 				{
 					// Waits until the header plus len_pdu body bytes are buffered before taking a
-					// frame; the header is read high byte first, as MakePacket writes it.
-					int len_pdu = (ReceiveBuffer[4] << 8) | ReceiveBuffer[5];
+					// frame.
+					int len_pdu = ReceiveBuffer.Get_Int16(4);
 					if (len_pdu + 6 <= write_index)
 					{
 						// mame komplet packet, test spravneho TransactionID
 						bool answered_error = false;
-						if (((ReceiveBuffer[0] << 8) | ReceiveBuffer[1]) != TransactionID)
+						if (ReceiveBuffer.Get_UInt16(0) != TransactionID)
 						{
 							answered_error = true;
 						}

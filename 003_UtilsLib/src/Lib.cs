@@ -7,7 +7,7 @@ namespace UtilsLib
     /// <summary>Starts the library before the others that use it.</summary>
     public static void Init()
     {
-      // Reading a setting starts the log from the program's settings.
+      // The first use of Log runs its static constructor, which starts the log from the settings.
       Log.IsLogging(LogType.Normal);
     }
 

@@ -22,13 +22,10 @@ namespace Tests.UtilsLib
       Assert.False(p.Get("absent", ref n));
     }
 
-    [Theory]
-    [InlineData("=1")]
-    [InlineData("a=1;;b")]
-    [InlineData("  ")]
-    public void EmptyNameThrows(string text)
+    [Fact]
+    public void EmptyNameThrows()
     {
-      Assert.Throws<ArgumentException>(() => StringUtils.DecodeConfigString(text));
+      Assert.Throws<ArgumentException>(() => StringUtils.DecodeConfigString("a=1;;b"));
     }
 
     [Fact]

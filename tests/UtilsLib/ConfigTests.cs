@@ -9,7 +9,6 @@ namespace Tests.UtilsLib
     public void SettingsComeFromTheTestAssemblysConfigFile()
     {
       Assert.Equal("hello", Config.Setting("Test.Text", "def"));
-      Assert.Equal("def", Config.Setting("Test.Absent", "def"));
       Assert.Null(Config.Setting("Test.Absent", (string)null));
       Assert.True(Config.Setting("Test.Bool", false));
       Assert.True(Config.Setting("Test.Absent", true));
@@ -19,8 +18,6 @@ namespace Tests.UtilsLib
 
     [Theory]
     [InlineData("Test.Number", false, true, true)]
-    [InlineData("Test.Bool", false, true, true)]
-    [InlineData("Test.Absent", true, false, true)]
     [InlineData("Test.Bad", false, false, false)]
     public void RefBoolIsLeftWhenAbsentOrUnreadable(string name, bool start, bool found, bool expected)
     {

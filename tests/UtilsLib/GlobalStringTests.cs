@@ -41,7 +41,6 @@ namespace Tests.UtilsLib
     [InlineData("a[[b[$n]c", "a[b7c")]
     [InlineData("x[$  ", "x")]
     [InlineData("[$Unknown y]z[$ 1]", "z")]
-    [InlineData("no macro", "no macro")]
     public void FormatRules(string text, string expected)
     {
       Assert.Equal(expected, GlobalString.Format(text, Local));

@@ -71,6 +71,8 @@ namespace Tests.UtilsLib
       Assert.InRange(sw.ElapsedMilliseconds, 0, 1000);
       Assert.Empty(escaped);
       Assert.True(SpinWait.SpinUntil(() => (h as PoolProbe)?.Busy == null && (h as TaskProbe)?.Busy == null, 1000));
+      // An idle handler shuts down too.
+      Assert.True(Create(kind, escaped).Shutdown(2000));
     }
 
     [Fact]

@@ -32,7 +32,6 @@ namespace MelroFen.Dialog
       public ConnectDialog(Window owner, ReaderData data)
       {
          InitializeComponent();
-         // Hooked here, as XAML cannot hook an event of a control of this assembly.
          Password.PasswordChanged += PasswordChanged;
          ReaderData = data;
          Owner = owner;

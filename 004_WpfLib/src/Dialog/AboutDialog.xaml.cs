@@ -12,7 +12,6 @@ namespace WpfLib.Dialog
         {
             InitializeComponent();
             Lib.SetResources(this);
-            // Hooked here, as XAML in this assembly cannot hook events of its own controls.
             buttonPanel.Click += buttonPanel_Click;
             Owner = owner;
             Title = title;

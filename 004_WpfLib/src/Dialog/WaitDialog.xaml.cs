@@ -19,7 +19,6 @@ namespace WpfLib.Dialog
             InitializeComponent();
             Lib.SetResources(this);
             Owner = owner;
-            // Hooked here, as XAML in this assembly cannot hook events of its own controls.
             buttonPanel.Click += AbortClick;
         }
 

@@ -414,10 +414,12 @@ namespace MelroFen
                 rd = OpenFile(filename, false);
 
                 // Missing or unreadable files fall back to empty data, so Data is set after
-                // loading.
+                // loading; the empty data belongs to the file asked for, not to the last one.
                 if (rd == null)
                 {
                     rd = new ReaderData();
+                    Setup.Default.FileName = filename;
+                    UpdateAppTitle(filename);
                 }
 
                 Data = rd;

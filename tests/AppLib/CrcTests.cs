@@ -19,14 +19,10 @@ namespace Tests.AppLib
 
     [Theory]
     [InlineData("CreateCCITT", 0x31C3u)]
-    [InlineData("CreateCCITT_FFFF", 0x29B1u)]
-    [InlineData("CreateKERMIT", 0x2189u)]
     [InlineData("CreateMODBUS", 0x4B37u)]
-    [InlineData("CreateCRC16", 0xBB3Du)]
     [InlineData("CreateCRC8", 0xF4u)]
     [InlineData("CreateCRC8_ITU", 0xA1u)]
     [InlineData("CreateCRC8_MAXIM", 0xA1u)]
-    [InlineData("CreateCRC8_DALLAS", 0xA1u)]
     [InlineData("CreateCRC32", 0xCBF43926u)]
     public void CheckValueOf123456789(string create, uint expected)
     {

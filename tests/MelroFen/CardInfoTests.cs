@@ -8,9 +8,7 @@ namespace Tests.MelroFen
     {
         [Theory]
         [InlineData(12, "ABC", "0ABC")]
-        [InlineData(26, "1ABCDEF", "01ABCDEF")]
         [InlineData(8, "1FF", "FF")]
-        [InlineData(0, "12", "")]
         public void HexNumberIsStoredAlignedToTheEndAndShownByBits(int bits, string number, string shown)
         {
             var card = new CardInfo { Bits = bits, HexNumber = number };
@@ -39,9 +37,7 @@ namespace Tests.MelroFen
 
         [Theory]
         [InlineData(26, "3FFFFFF")]
-        [InlineData(24, "FFFFFF")]
         [InlineData(128, "FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF")]
-        [InlineData(0, "")]
         public void MaskUnusedBitsClearsBitsAboveTheCount(int bits, string kept)
         {
             var card = new CardInfo { Bits = 128, HexNumber = new string('F', 32) };

@@ -7,6 +7,5 @@ namespace WpfLib.Controls
     {
         Visible = 0,
         OnMouseOver = 1,
-        Hidden = 2,
     }
 }

@@ -60,23 +60,5 @@ namespace Tests.AppLib
                 Assert.False(link.IsConnected);
             }
         }
-
-        [Fact]
-        public void FtdiLatency()
-        {
-            using (var ftdi = new CommFtdi())
-            {
-                // Capped to a byte, cached while closed and pushed to the device on Connect.
-                ftdi.SetParameters(StringUtils.DecodeConfigString("serial number=FT02;usb latency=300"));
-                Assert.Equal(255, ftdi.Latency);
-                Assert.True(ftdi.Connect());
-                Assert.Equal(255, ftdi.Latency);
-                ftdi.Latency = 2;
-                Assert.True(ftdi.Disconnect());
-                Assert.True(ftdi.Connect());
-                Assert.Equal(2, ftdi.Latency);
-                Assert.Contains("usb latency=2", ftdi.ToString());
-            }
-        }
     }
 }

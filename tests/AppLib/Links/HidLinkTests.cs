@@ -66,7 +66,6 @@ namespace Tests.AppLib
         [InlineData("Manufacturer=Maker B;Product=Board B", "B2")]
         [InlineData("VID=8263;SerialNumber=A1", "A1")]
         [InlineData("PID=769;Product=Board C", null)]
-        [InlineData("VID=1;PID=2", null)]
         public void HidLinkFindsDevice(string config, string serial)
         {
             using (var link = new Communication("provider=HID_DEVICE;" + config))

@@ -115,8 +115,8 @@ namespace Tests.AppLib
 				Assert.Equal(values, slave.HoldingRegisters.Take(300));
 				Assert.Equal(286, slave.Coils.Take(2000).Count(c => c));
 
-				// With multiple writes disabled in the settings every register goes in its own request.
-				using (var single = new ModbusTCPMasterProtocol(slave.Config + ";DisableForceMultipleRegisters=true"))
+				// With multiple writes disabled every register goes in its own request.
+				using (var single = new ModbusTCPMasterProtocol(slave.Config) { DisableForceMultipleRegisters = true })
 				{
 					Assert.True(single.Connect());
 					Assert.True(single.SetRegister(1, 40501, new ushort[] { 8, 9, 10 }));

@@ -173,7 +173,7 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 		/// <summary>
 		/// Creates the link from param when create_provider is set (else the caller sets
 		/// Communication), uses the five-digit address layout and the largest counts one Modbus
-		/// request may carry; the Disable* flags are read from param where given.
+		/// request may carry.
 		/// </summary>
 		public ModbusMasterProtocol(ConfigParams param, bool create_provider)
 		{
@@ -185,11 +185,6 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			MaxReadBits = 2000;
 			MaxWriteRegisters = 123;
 			MaxWriteBits = 1968;
-			bool flag = false;
-			if (param.Get("DisableForceMultipleCoils", ref flag)) DisableForceMultipleCoils = flag;
-			if (param.Get("DisableForceSingleCoil", ref flag)) DisableForceSingleCoil = flag;
-			if (param.Get("DisableForceMultipleRegisters", ref flag)) DisableForceMultipleRegisters = flag;
-			if (param.Get("DisableForceSingleRegister", ref flag)) DisableForceSingleRegister = flag;
 		}
 
 		/// <summary>

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Tests.AppLib
 {
+  [Collection("Log")]
   public class AppLibInitTests
   {
     [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using AppLib.Lib.Comm;
@@ -7,6 +8,7 @@ using Xunit;
 
 namespace Tests.AppLib
 {
+  [Collection("Log")]
   public class TcpLinkTests
   {
     static TcpListener Listen()
@@ -75,33 +77,51 @@ namespace Tests.AppLib
     }
 
     [Fact]
-    public void ServerHandsOverTheAcceptedLinkThatExchangesBytes()
+    public void ServerHandsOverTheAcceptedLinkThatExchangesBytesAndIsLogged()
     {
       TcpListener probe = Listen();
       int port = PortOf(probe);
       probe.Stop();
 
       BlockingCollection<ICommProvider> accepted = new BlockingCollection<ICommProvider>();
-      using(CommTcpServer server = new CommTcpServer(port) { ServerAddress = IPAddress.Loopback })
+      Tests.UtilsLib.LogTests.WithLog(LogType.Level_Normal, LogType.Fatal, (log, special) =>
       {
-        server.AcceptEvent = client => { accepted.Add(client); return true; };
-        Assert.True(server.Start());
-        Assert.False(server.Start());
-        using(Communication comm = new Communication("provider=TCP_CLIENT;host=127.0.0.1;port=" + port))
+        // An accepted link has no Server, so only its class name can turn its log on.
+        Communication.CommunicationLog = new SortedSet<string> { "CommTcpClient" };
+        try
         {
-          Assert.True(comm.Connect());
-          ICommProvider link;
-          Assert.True(accepted.TryTake(out link, 5000));
-          using(link)
+          using(CommTcpServer server = new CommTcpServer(port) { ServerAddress = IPAddress.Loopback })
           {
-            Assert.True(link.IsConnected);
-            link.Transmit(new byte[] { 5, 6 }, 2, 1.0);
-            Assert.Equal(new byte[] { 5, 6 }, comm.Receive(2.0));
-            comm.Transmit(new byte[] { 7 }, 1, 1.0);
-            Assert.Equal(new byte[] { 7 }, link.Receive(2.0));
+            server.AcceptEvent = client => { accepted.Add(client); return true; };
+            Assert.True(server.Start());
+            Assert.False(server.Start());
+            using(Communication comm = new Communication("provider=TCP_CLIENT;host=127.0.0.1;port=" + port))
+            {
+              Assert.True(comm.Connect());
+              ICommProvider link;
+              Assert.True(accepted.TryTake(out link, 5000));
+              using(link)
+              {
+                Assert.True(link.IsConnected);
+                link.Transmit(new byte[] { 5, 6 }, 2, 1.0);
+                Assert.Equal(new byte[] { 5, 6 }, comm.Receive(2.0));
+                comm.Transmit(new byte[] { 7 }, 1, 1.0);
+                Assert.Equal(new byte[] { 7 }, link.Receive(2.0));
+              }
+            }
           }
         }
-      }
+        finally
+        {
+          Communication.CommunicationLog = new SortedSet<string>();
+        }
+        // Other tests' TCP clients may log at the same time.
+        lock(log.Lines)
+        {
+          Assert.Contains(log.Lines, l => l.Contains("S:CommTcpClient 05 06"));
+          Assert.Contains(log.Lines, l => l.Contains("R:CommTcpClient 07"));
+        }
+      });
     }
 
     [Fact]

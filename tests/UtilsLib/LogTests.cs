@@ -14,15 +14,15 @@ namespace Tests.UtilsLib
   [Collection("Log")]
   public class LogTests
   {
-    class Capture : LogInterface
+    internal class Capture : LogInterface
     {
       public List<string> Lines = new List<string>();
-      public void Write(LogType type, string text) { Lines.Add(text); }
+      public void Write(LogType type, string text) { lock(Lines) Lines.Add(text); }
       public void Flush() {}
       public void Close() {}
     }
 
-    static void WithLog(LogType mode, LogType special_mode, Action<Capture, Capture> test)
+    internal static void WithLog(LogType mode, LogType special_mode, Action<Capture, Capture> test)
     {
       LogType m = Log.LogMode, sm = Log.SpecialLogMode;
       List<LogInterface> p = Log.LogProvider, sp = Log.SpecialLogProvider;

@@ -66,9 +66,8 @@ namespace MelroFen.Dialog
 
       private void validateCardNumber()
       {
-         // Ok needs at least 16 bits and 1 to BytesLen()*2 hex digits. The 128-bit upper limit is
-         // kept by Bits_ValidateEvent, which disables cardNumber.
-         bool ok = BitsLen() >= 16;
+         // Ok needs 16 to 128 bits and 1 to BytesLen()*2 hex digits.
+         bool ok = BitsLen() >= 16 && BitsLen() <= 128;
          
          int len = cardNumber.Text.Length;
          // The text can be too long after the bit length is lowered: 8 digits typed at 26 bits are

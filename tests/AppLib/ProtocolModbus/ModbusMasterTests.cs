@@ -163,5 +163,21 @@ namespace Tests.AppLib
 				Assert.Equal(new ushort[] { 0, 4 }, m.ReadInputRegister(1, 0, 2));
 			}
 		}
+
+		[Fact]
+		public void Tcp_LateReplyIsSkipped()
+		{
+			using (var slave = new ModbusSlave(ModbusSlave.Framing.Tcp) { Silent = true })
+			using (var m = Master(slave))
+			{
+				slave.InputRegisters[1] = 4;
+				Assert.Null(m.ReadInputRegister(1, 0, 2));
+				slave.Silent = false;
+				// The reply to that read (transaction 1) comes late, ahead of the next replies.
+				slave.SendToClients(new byte[] { 0, 1, 0, 0, 0, 7, 1, 4, 4, 0, 0, 0, 3 });
+				for (int i = 0; i < 3; i++)
+					Assert.Equal(new ushort[] { 0, 4 }, m.ReadInputRegister(1, 0, 2));
+			}
+		}
 	}
 }

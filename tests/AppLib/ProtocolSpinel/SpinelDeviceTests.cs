@@ -95,8 +95,7 @@ namespace Tests.AppLib
 				Assert.Equal(new DateTime(2021, 11, 5), sn.RealDate);
 				DateTime time;
 				Assert.Equal(0, t.GetTime(out time));
-				Assert.Equal(new TimeSpan(14, 25, 36), time.TimeOfDay);
-				Assert.Equal(new[] { 9, 3, 24 }, new[] { time.Day, time.Month, time.Year % 100 });
+				Assert.Equal(new DateTime(2024, 3, 9, 14, 25, 36), time);
 			}
 		}
 

@@ -97,15 +97,11 @@ namespace Tests.AppLib
 				dev.Counters.Add(new SpinelDevice.Counter { Channel = 1, Count = 12345, Decimals = 2, Unit = "kWh" });
 				var messages = new BlockingCollection<ByteBuffer>();
 				spinel.SetAsynchronousHandler((buffer, state) => { if (buffer != null) messages.Add(buffer); }, null);
+				byte[] response;
+				// A synchronous request first, whose reply must not stay in front of what comes next.
+				Assert.Equal(SpinelProtocol.ACK_OK, spinel.MasterSendAndReceive(0x31, 0xF1, null, out response));
 				spinel.AsyncReceive = true;
 				Assert.True(spinel.AsyncReceive);
-
-				byte[] response;
-				Assert.Equal(SpinelProtocol.ACK_OK, spinel.MasterSendAndReceive(0x31, 0xF1, null, out response));
-				Assert.Equal(4, response[SpinelProtocol.DataPosition]);
-				string text;
-				Assert.Equal(SpinelProtocol.ACK_OK, spinel.MasterSendAndReceive(0x31, "F1", out text));
-				Assert.Equal("1004", text);
 
 				dev.SendCounter(1);
 				ByteBuffer message;
@@ -115,6 +111,12 @@ namespace Tests.AppLib
 				Assert.Equal(12345u, Assert.Single(counters).Count);
 				Assert.Equal("123.45", counters[0].Value);
 				Assert.Equal("kWh", counters[0].Unit);
+
+				Assert.Equal(SpinelProtocol.ACK_OK, spinel.MasterSendAndReceive(0x31, 0xF1, null, out response));
+				Assert.Equal(4, response[SpinelProtocol.DataPosition]);
+				string text;
+				Assert.Equal(SpinelProtocol.ACK_OK, spinel.MasterSendAndReceive(0x31, "F1", out text));
+				Assert.Equal("1004", text);
 			}
 		}
 	}

@@ -192,6 +192,7 @@ namespace AppLib.Lib.Comm{
         /// </summary>
 		public bool Accept(Socket socket) {
             CommSocket = socket;
+            if (Communication.CanLog(this)) CommLog = true;
 			IsConnected_=true;
             StartAsyncReceive();
             return true;

@@ -341,11 +341,11 @@ namespace AppLib.Lib.Device
             byte[] d;
             int err = spinel.MasterSendAndReceive(addr, INST_TIME_READ, null, out d);
             // The bytes from offset 7 are hour, minute, second, one skipped byte, day, month and
-            // year. The year is a single byte that is passed as is.
+            // year. The year is a single byte counted from 2000.
             if (err == 0 && d.Length >= 10 + 6)
             {
                 int o = 7;
-                date = new DateTime(d[o + 6], d[o + 5], d[o+ 4], d[o], d[o + 1], d[o + 2]);
+                date = new DateTime(2000 + d[o + 6], d[o + 5], d[o+ 4], d[o], d[o + 1], d[o + 2]);
                 return err;
             }
             // On error or a short reply, a fixed fallback date is returned alongside the error

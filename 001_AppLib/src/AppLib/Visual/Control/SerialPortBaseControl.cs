@@ -485,6 +485,10 @@ namespace AppLib.Visual.Control
 			SerialPort_Baudrate.AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler(SerialPort_TextChanged));
 		if (SerialPort_Parity != null)
 			SerialPort_Parity.SelectionChanged += SerialPort_SelectionChanged;
+		if (SerialPort_DataBits != null)
+			SerialPort_DataBits.SelectionChanged += SerialPort_SelectionChanged;
+		if (SerialPort_StopBits != null)
+			SerialPort_StopBits.SelectionChanged += SerialPort_SelectionChanged;
 	}
 
 

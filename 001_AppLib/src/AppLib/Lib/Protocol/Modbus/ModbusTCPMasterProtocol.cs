@@ -25,8 +25,8 @@ namespace AppLib.Lib.Protocol.Modbus
 		}
 		public override byte[] MakePacket(byte[] data)
 		{
-			// The ID is incremented before each request and wraps at 65535; Receive accepts only
-			// the reply with the current ID.
+			// The ID is incremented before each request and wraps at 65535; Receive skips
+			// replies with another ID.
 			TransactionID++;
 			byte[] result = new byte[6 + data.Length];
 			result[0] = (byte)(TransactionID >> 8);
@@ -62,14 +62,15 @@ namespace AppLib.Lib.Protocol.Modbus
 						bool answered_error = false;
 						if (ReceiveBuffer.Get_UInt16(0) != TransactionID)
 						{
-							answered_error = true;
+							// A late reply to an earlier request is dropped and the wait goes on.
+							ReceiveBuffer.Remove(0, len_pdu + 6);
+							continue;
 						}
 						if (ReceiveBuffer.Get_UInt16(2) != 0)
 						{
 							answered_error = true;
 						}
-						// A frame with a stale transaction ID or a nonzero protocol identifier is
-						// removed and gives null instead of being skipped.
+						// A frame with a nonzero protocol identifier is removed and gives null.
 						byte[] data = answered_error ? null : ReceiveBuffer.ToArray(6, len_pdu);
 						ReceiveBuffer.Remove(0, len_pdu + 6);
 						return data;

@@ -424,6 +424,8 @@ namespace AppLib.Lib.Protocol.Spinel
 						if (AsyncStopwatch == null)
 							AsyncStopwatch = new Stopwatch();
 
+						// The last synchronous reply is still in RecBuffer.
+						RecBuffer.Clear();
 						CommProvider.SetAsyncReceiveHandler(AsyncReceiveHandler, this);
 						CommProvider.AsyncReceive = value;
 					}

@@ -67,7 +67,8 @@ namespace MelroFen.Dialog
       private void validateCardNumber()
       {
          // Ok needs 16 to 128 bits and 1 to BytesLen()*2 hex digits.
-         bool ok = BitsLen() >= 16 && BitsLen() <= 128;
+         int bits_len = BitsLen();
+         bool ok = bits_len >= 16 && bits_len <= 128;
          
          int len = cardNumber.Text.Length;
          // The text can be too long after the bit length is lowered: 8 digits typed at 26 bits are

@@ -261,7 +261,7 @@ public class GlobalString
 
                   if(end > start)
                   {
-                    par_list.Add(value.Substring(start, end-start));
+                    par_list.Add(value.Substring(start, end-start).Replace("]]", "]"));
                   }
                   start = end;
                 }
@@ -304,8 +304,7 @@ public class GlobalString
       int index;
       if(Int32.TryParse(par[0], out index))
       {
-        // A negative index throws here, since only the upper bound is checked.
-        if(index < args.Length)
+        if(index >= 0 && index < args.Length)
           result = args[index];
       }
       else
@@ -992,13 +991,14 @@ public static class StringUtils
 
       if(base.ContainsKey(key2))
       {
+        base[key2] = string.IsNullOrWhiteSpace(value) ? "1" : value;
         LinearList_Remove(key);
       }
       else
       {
         base.Add(key2, string.IsNullOrWhiteSpace(value) ? "1" : value);
       }
-      // Moves an existing key to index, or inserts a new one there.
+      // Moves an existing key to index with its new value, or inserts a new one there.
       LinearList.Insert(index, key);
     }
 

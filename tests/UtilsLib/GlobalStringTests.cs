@@ -41,6 +41,7 @@ namespace Tests.UtilsLib
     [InlineData("a[[b[$n]c", "a[b7c")]
     [InlineData("x[$  ", "x")]
     [InlineData("[$Unknown y]z[$ 1]", "z")]
+    [InlineData("[$Env a]]b]", "a]b")]
     public void FormatRules(string text, string expected)
     {
       Assert.Equal(expected, GlobalString.Format(text, Local));

@@ -81,12 +81,19 @@ namespace Tests.UtilsLib
       var h = new ManualHandler();
       var seen = new List<int>();
       h.MessageEvent = m => { seen.Add(m.What); return null; };
+      object invoked = 0;
+      var caller = new Thread(() => { invoked = h.Invoke(1); });
+      caller.Start();
+      Assert.True(SpinWait.SpinUntil(() => h.IsWaiting(1), 1000));
       h.Send(1);
       h.Send(2);
       h.Send(1);
       h.SendDelayed(-10, 5);
       h.SendDelayed(60000, 9);
       h.Remove(1);
+      // The Invoke whose message was removed wakes with no result.
+      Assert.True(caller.Join(1000));
+      Assert.Null(invoked);
       h.Send(3);
       h.DoMessages();
       Assert.Equal(new[] { 5, 2, 3 }, seen);

@@ -692,7 +692,7 @@ namespace UtilsLib.ThreadTools
         {
           msg = current;
           current = current.Next;
-          pool.Recycle(msg);
+          recycleRemoved(msg);
         }
         firstMessage = current;
         if (current == null)
@@ -711,7 +711,7 @@ namespace UtilsLib.ThreadTools
               current.Next = current.Next.Next;
               if (current.Next == null)
                 lastMessage = current;
-              pool.Recycle(msg);
+              recycleRemoved(msg);
             }
             else
               current = current.Next;
@@ -724,7 +724,7 @@ namespace UtilsLib.ThreadTools
           {
             Message delmsg = msg;
             msg = msg.Next;
-            pool.Recycle(delmsg);
+            recycleRemoved(delmsg);
           }
           if (msg != firstTimeMessage)
           {
@@ -740,7 +740,7 @@ namespace UtilsLib.ThreadTools
               {
                 Message delmsg = msg.Next;
                 msg.Next = msg.Next.Next;
-                pool.Recycle(delmsg);
+                recycleRemoved(delmsg);
               }
               else
                 msg = msg.Next;
@@ -764,7 +764,7 @@ namespace UtilsLib.ThreadTools
         {
           msg = current;
           current = current.Next;
-          pool.Recycle(msg);
+          recycleRemoved(msg);
         }
         firstMessage = current;
         if (current == null)
@@ -781,7 +781,7 @@ namespace UtilsLib.ThreadTools
               current.Next = current.Next.Next;
               if (current.Next == null)
                 lastMessage = current;
-              pool.Recycle(msg);
+              recycleRemoved(msg);
             }
             else
               current = current.Next;
@@ -794,7 +794,7 @@ namespace UtilsLib.ThreadTools
           {
             Message delmsg = msg;
             msg = msg.Next;
-            pool.Recycle(delmsg);
+            recycleRemoved(delmsg);
           }
           if (msg != firstTimeMessage)
           {
@@ -810,7 +810,7 @@ namespace UtilsLib.ThreadTools
               {
                 Message delmsg = msg.Next;
                 msg.Next = msg.Next.Next;
-                pool.Recycle(delmsg);
+                recycleRemoved(delmsg);
               }
               else
                 msg = msg.Next;
@@ -818,6 +818,18 @@ namespace UtilsLib.ThreadTools
           }
         }
       }
+    }
+
+    /// <summary>
+    /// Recycles a removed message; an Invoke caller waiting on it wakes and receives null.
+    /// </summary>
+    private void recycleRemoved(Message msg)
+    {
+      Message resmsg = msg.Result;
+      if (resmsg != null)
+        lock (resmsg)
+          Monitor.Pulse(resmsg);
+      pool.Recycle(msg);
     }
 
     public void Remove(object obj)

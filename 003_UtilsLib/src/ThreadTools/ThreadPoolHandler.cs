@@ -110,15 +110,15 @@ namespace UtilsLib.ThreadTools
 			ThreadPoolHandler hdlr = obj as ThreadPoolHandler;
 			if( hdlr != null ) {
 				do {
-					// Cleared before taking the lock so a sendEvent arriving during processing
-					// sets it again and the loop runs another pass.
-					hdlr.startWorking = false;
-					
 					int lk = 0;
 					try {
 						if( ! hdlr.working.TryLock(ref lk) ) {
 							break;
 						}
+						// Cleared only by the pass that holds the lock, so a callback that finds it
+						// taken leaves the flag to the running pass; a sendEvent arriving during
+						// processing sets it again and the loop runs another pass.
+						hdlr.startWorking = false;
 						hdlr.processThread = Thread.CurrentThread;
 						try { hdlr.ProcessMessages(); } finally { hdlr.processThread = null; }
 					} finally {

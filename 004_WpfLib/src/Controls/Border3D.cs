@@ -58,8 +58,7 @@ namespace WpfLib.Controls
             topLeftBorder.BorderThickness = new Thickness(1, 1, 0, 0);
             Border bottomRightBorder = new Border();
             bottomRightBorder.BorderThickness = new Thickness(0, 0, 1, 1);
-            // Content that is not a UIElement becomes null here and is dropped.
-            UIElement savedObj = Content as UIElement;
+            object savedObj = Content;
             ContentPresenter contentPresenter = new ContentPresenter();
             Content = topLeftBorder;
             topLeftBorder.Child = bottomRightBorder;

@@ -81,7 +81,10 @@ namespace WpfLib.Dialog
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             if (aborting_)
+            {
                 Close();
+                return;
+            }
             dialog_loaded = true;
             Lib.Window_RemoveSysmenu(this);
         }

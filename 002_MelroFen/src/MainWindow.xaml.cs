@@ -360,11 +360,11 @@ namespace MelroFen
                             NewCardEvent(CardsView.ItemsSource as CardList,LastInsertedCards,card);
                     }
                 }
-                else
+                else if (protocol == Protocol)
                 {
-                    // A null card means the connection was lost. This branch also runs for a card
-                    // from a protocol other than the current one. Errors while disposing are
-                    // ignored, and the UI is switched to disconnected.
+                    // A null card means the connection was lost; a late call from a protocol that
+                    // is no longer current is ignored. Errors while disposing are ignored, and the
+                    // UI is switched to disconnected.
                     try
                     {
                         Protocol.Dispose();

@@ -64,7 +64,10 @@ namespace Tests.MelroFen
         {
             using (var reader = new CardReader(0, Password))
             using (var protocol = Connect(reader, "fedcba9876543210"))
+            {
                 Assert.Null(protocol.GetCard(1));
+                Assert.Null(protocol.LoadAllCards());
+            }
         }
 
         [Fact]

@@ -291,7 +291,13 @@ namespace MelroFen.Objects
             {
                 CardList list = new CardList();
                 for (int i = 1; i <= CardList.LAST_CARD_INDEX; i++)
-                    list.Add(GetCard(i));
+                {
+                    // A card that is not read fails the whole download, as in DownloadCards.
+                    var card = GetCard(i);
+                    if (card == null)
+                        return null;
+                    list.Add(card);
+                }
                 return list;
             }
             catch (Exception)

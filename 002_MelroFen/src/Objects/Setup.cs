@@ -43,7 +43,8 @@ namespace MelroFen.Objects
 
         private void WriteKey(string name, string value)
         {
-            Root.SetValue(name, value ?? "");
+            using (RegistryKey key = Root)
+                key.SetValue(name, value ?? "");
         }
 
         #endregion
@@ -82,6 +83,7 @@ namespace MelroFen.Objects
             if (int.TryParse(reg.GetValue("DefaultBits", "32").ToString(),
                 out i))
                 DefaultBits_ = i;
+            reg.Dispose();
         }
         #endregion
 
@@ -101,13 +103,13 @@ namespace MelroFen.Objects
 
         public string Password
         {
-            get { return ReaderData.DecryptPassword(Root.GetValue("Password", string.Empty).ToString()); }
+            get { using (RegistryKey key = Root) return ReaderData.DecryptPassword(key.GetValue("Password", string.Empty).ToString()); }
             set { WriteKey("Password", ReaderData.EncryptPassword(value)); }
         }
 
         public string Reader 
         {
-            get { return Root.GetValue("Reader", string.Empty).ToString(); }
+            get { using (RegistryKey key = Root) return key.GetValue("Reader", string.Empty).ToString(); }
             set { WriteKey("Reader", value); }
         }
 

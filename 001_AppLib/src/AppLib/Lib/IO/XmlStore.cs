@@ -10,9 +10,8 @@ using WpfLib.Dialog;
 namespace AppLib.Lib.IO
 {
     /// <summary>
-    /// Serializer bound to one root type and default namespace; the lists below collect
-    /// deserialization problems and are never cleared, so they accumulate across every Load or
-    /// ArrayToObject on the same instance.
+    /// Serializer bound to one root type and default namespace; the lists below collect the
+    /// problems of the last Load or ArrayToObject.
     /// </summary>
     public class XmlStore : XmlSerializer
     {
@@ -151,6 +150,7 @@ namespace AppLib.Lib.IO
             // Returns null when validation fails or Deserialize throws; callers cannot tell these
             // cases apart except by the dialogs shown.
             object obj = null;
+            ClearErrors();
 
             XmlValidator valid = null;
             if (XsdFile != null)
@@ -189,8 +189,6 @@ namespace AppLib.Lib.IO
                         }
                     }
                 }
-                // Because the event lists are never cleared, items from an earlier load can make
-                // this report show for a later clean document.
                 if (obj != null && !NoError())
                     DeserializeError();
             }
@@ -201,6 +199,7 @@ namespace AppLib.Lib.IO
         public object Load(string path)
         {
             object obj = null;
+            ClearErrors();
             XmlValidator valid = null;
             if (XsdFile != null)
                 valid = new XmlValidator(path, XsdFile, Namespace);
@@ -214,7 +213,7 @@ namespace AppLib.Lib.IO
             {
                 // FileMode.Open throws if the file is missing; that exception is not caught here
                 // and reaches the caller.
-                using (var m = new FileStream (path, FileMode.Open))
+                using (var m = new FileStream (path, FileMode.Open, FileAccess.Read))
                 using (var sr = new StreamReader(m))
                 {
                     try
@@ -243,9 +242,17 @@ namespace AppLib.Lib.IO
         //Zjistí, zda při deserializaci nastala nějaká chyba
         public bool NoError()
         {
-            // Reflects every event collected since this instance was created, not just the last
-            // load.
             return UknAttr.Count() == 0 && UknElement.Count() == 0 && UknNode.Count() == 0 && UnrefObject.Count() == 0;
+        }
+
+        // Forgets the problems of the previous load
+        void ClearErrors()
+        {
+            UknAttr.Clear();
+            UknElement.Clear();
+            UknNode.Clear();
+            UnrefObject.Clear();
+            ValidatorErrors.Clear();
         }
 
         //Zaznamenávání chyb při deserializaci
@@ -280,7 +287,7 @@ namespace AppLib.Lib.IO
             // Adding a schema with a namespace that does not match the XSD's targetNamespace
             // throws here, in the constructor.
             schemaSet.Add(xsd_namespace, xsd_file);
-            using (FileStream fs = new FileStream(xml_file, FileMode.Open))
+            using (FileStream fs = new FileStream(xml_file, FileMode.Open, FileAccess.Read))
                 Validate(fs, schemaSet);
         }
 
@@ -297,14 +304,9 @@ namespace AppLib.Lib.IO
         //Provede validaci
         void Validate(Stream input_stream, XmlSchemaSet schemaSet)
         {
-            // Only the last schema returned by the set is used, so imported or included schemas
-            // beyond it are not added to the reader.
-            XmlSchema schema = null;
-            foreach (XmlSchema s in schemaSet.Schemas())
-                schema = s;
-            // Validate Xml document with XSD schema
+            // Validate Xml document with XSD schema and the schemas it imports
             System.Xml.XmlReaderSettings settings = new System.Xml.XmlReaderSettings();
-            settings.Schemas.Add(schema);
+            settings.Schemas.Add(schemaSet);
             // With a handler attached, validation errors are collected instead of thrown;
             // malformed XML that is not well formed still throws from Read.
             settings.ValidationEventHandler += new ValidationEventHandler(ValidationCallBack);

@@ -160,8 +160,8 @@ namespace AppLib.Visual.Control
 		get
 		{
 			int i;
-			// A missing or non-numeric box yields 1 here.
-			int result = 1;
+			// A missing or non-numeric box yields 8 here.
+			int result = 8;
 			if (SerialPort_DataBits != null && int.TryParse(SerialPort_DataBits.Text, out i))
 				result = i;
 			return result;
@@ -281,11 +281,12 @@ namespace AppLib.Visual.Control
 								desc = desc.Substring(pom + 1, pomEnd - pom - 1);
 								// Each port is taken from the list once, so a second device with
 								// the same port name cannot make the sorted list throw on a
-								// duplicate key.
+								// duplicate key. It is taken only once added, with an empty
+								// description when the device has none.
 								if (ports.Contains(desc))
 								{
+									cports.Add(desc, obj[ItemFind]?.ToString() ?? string.Empty);
 									ports.Remove(desc);
-									cports.Add(desc, obj[ItemFind].ToString());
 								}
 							}
 						}

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using AppLib.Lib.Comm;
 using UtilsLib;
 using Xunit;
@@ -122,6 +124,40 @@ namespace Tests.AppLib
           Assert.Contains(log.Lines, l => l.Contains("R:CommTcpClient 07"));
         }
       });
+    }
+
+    [Fact]
+    public void ServerClosesTheClientWhoseHandlerThrowsAndAcceptsTheNext()
+    {
+      TcpListener probe = Listen();
+      int port = PortOf(probe);
+      probe.Stop();
+
+      BlockingCollection<ICommProvider> accepted = new BlockingCollection<ICommProvider>();
+      int calls = 0;
+      using(CommTcpServer server = new CommTcpServer(port) { ServerAddress = IPAddress.Loopback })
+      {
+        server.AcceptEvent = client =>
+        {
+          if(Interlocked.Increment(ref calls) == 1) throw new InvalidOperationException("handler failed");
+          accepted.Add(client);
+          return true;
+        };
+        Assert.True(server.Start());
+        using(Socket first = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+        {
+          first.Connect(IPAddress.Loopback, port);
+          first.ReceiveTimeout = 5000;
+          Assert.Equal(0, first.Receive(new byte[1]));
+        }
+        using(Communication comm = new Communication("provider=TCP_CLIENT;host=127.0.0.1;port=" + port))
+        {
+          Assert.True(comm.Connect());
+          ICommProvider link;
+          Assert.True(accepted.TryTake(out link, 5000));
+          link.Dispose();
+        }
+      }
     }
 
     [Fact]

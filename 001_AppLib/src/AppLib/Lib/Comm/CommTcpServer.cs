@@ -49,9 +49,11 @@ namespace AppLib.Lib.Comm {
                 if(AcceptEvent!=null && client.Accept(s)) {
                     ThreadPool.QueueUserWorkItem((state) => {
                         CommTcpClient cl=(CommTcpClient)state;
-                        // A false return rejects the connection and the client is disposed. A true
-                        // return passes ownership to the application.
-                        if(!AcceptEvent(cl)) {
+                        // A false return or an exception rejects the connection and the client is
+                        // disposed. A true return passes ownership to the application.
+                        bool ok=false;
+                        try { ok=AcceptEvent(cl); } catch (Exception ex) { Log.Write(ex); }
+                        if(!ok) {
                             try { cl.Dispose(); } catch { }
                         }
                     }, client);
@@ -60,13 +62,14 @@ namespace AppLib.Lib.Comm {
                     try { client.Dispose(); } catch { }
                     try { s.Dispose(); } catch { }
                 }
-                // Only one accept is ever pending; this re-arms it. If anything above throws,
-                // nothing re-arms it and the server stops accepting.
+                // Only one accept is ever pending; this re-arms it.
                 l.BeginAcceptSocket(AcceptCalback, l);
             } catch (Exception ex) {
                 // Stop in Dispose makes EndAcceptSocket throw ObjectDisposedException; it ends up
-                // here and only gets logged.
+                // here and only gets logged. Any other failure re-arms the accept.
                 Log.Write(ex);
+                if(!(ex is ObjectDisposedException))
+                    try { l.BeginAcceptSocket(AcceptCalback, l); } catch (Exception e) { Log.Write(e); }
             }
         }
         public void Dispose() {

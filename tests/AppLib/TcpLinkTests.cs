@@ -13,6 +13,31 @@ namespace Tests.AppLib
   [Collection("Log")]
   public class TcpLinkTests
   {
+    /// <summary>
+    /// A provider that is always connected and has no receive of its own, so Communication
+    /// receives from it with its task; each Receive calls OnReceive.
+    /// </summary>
+    class TaskProvider : ICommProvider
+    {
+      public Func<byte[]> OnReceive;
+      public CommTimeout Timeouts { get; set; } = new CommTimeout();
+      public ICommProvider Interface { get { return this; } }
+      public bool IsConnected { get { return true; } }
+      public int Ready { get { return 0; } }
+      public bool AsyncReceiveSupport { get { return false; } }
+      public bool AsyncReceive { get; set; }
+      public string[] LogNames { get { return new string[0]; } }
+      public bool SetParameters(StringUtils.ConfigParams cfg_par) { return true; }
+      public byte[] Receive(double timeout) { return OnReceive(); }
+      public void Transmit(byte[] buffer, int size, double timeout) { }
+      public void Purge(PurgMode mode) { }
+      public void SetAsyncReceiveHandler(ICommProvider_Delegates.AsyncReceiveDelegate handler, object state) { }
+      public bool Connect() { return true; }
+      public bool Disconnect() { return true; }
+      public bool Close() { return true; }
+      public void Dispose() { }
+    }
+
     static TcpListener Listen()
     {
       TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -196,6 +221,59 @@ namespace Tests.AppLib
       finally
       {
         listener.Stop();
+      }
+    }
+
+    [Fact]
+    public void ReceiveTaskLogsAFailingReceiveAndWaitsBeforeTheNext()
+    {
+      int calls = 0;
+      TaskProvider provider = new TaskProvider { OnReceive = () => { Interlocked.Increment(ref calls); throw new System.IO.IOException("receive failed"); } };
+      Tests.UtilsLib.LogTests.WithLog(LogType.Level_Normal, LogType.Fatal, (log, special) =>
+      {
+        using(Communication comm = new Communication(provider))
+        {
+          comm.AsyncReceive = true;
+          for(int i = 0; i < 100 && calls == 0; i++)
+            Thread.Sleep(20);
+          Thread.Sleep(200);
+          Assert.Equal(1, calls);
+        }
+        lock(log.Lines)
+          Assert.Contains(log.Lines, l => l.Contains("receive failed"));
+      });
+    }
+
+    [Fact]
+    public void ReceiveTaskThatStopGaveUpOnEndsWhenAsyncReceiveStartsAgain()
+    {
+      ManualResetEvent blocked = new ManualResetEvent(false), release = new ManualResetEvent(false);
+      HashSet<int> threads = new HashSet<int>();
+      TaskProvider provider = new TaskProvider();
+      provider.OnReceive = () =>
+      {
+        // Calls made before the release block in it; later ones note their thread.
+        if(release.WaitOne(0))
+          lock(threads) threads.Add(Thread.CurrentThread.ManagedThreadId);
+        else
+        {
+          blocked.Set();
+          release.WaitOne(5000);
+        }
+        Thread.Sleep(10);
+        return null;
+      };
+      using(Communication comm = new Communication(provider))
+      {
+        comm.AsyncReceive = true;
+        Assert.True(blocked.WaitOne(5000));
+        // The task is blocked in Receive, so the stop gives up on it after 2 s.
+        comm.AsyncReceive = false;
+        comm.AsyncReceive = true;
+        release.Set();
+        Thread.Sleep(200);
+        lock(threads)
+          Assert.Single(threads);
       }
     }
   }

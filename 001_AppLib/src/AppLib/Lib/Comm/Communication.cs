@@ -306,7 +306,7 @@ namespace AppLib.Lib.Comm {
         ICommProvider_Delegates.AsyncReceiveDelegate ReceiveHandler;
         object ReceiveState;
         Task<int> ReceiveTask;
-        bool ReceiveTask_Abort;
+        CancellationTokenSource ReceiveTask_Abort;
 
         public bool AsyncReceiveSupport { get { return true; } }
         public bool AsyncReceive {
@@ -319,14 +319,14 @@ namespace AppLib.Lib.Comm {
                 if(Provider!=null && Provider.AsyncReceiveSupport)
                     Provider.AsyncReceive=value;
                 else {
-                    // Clearing the abort flag before starting lets a task be created again after a
-                    // previous stop.
-                    ReceiveTask_Abort=false;
                     if(value) {
                         if(ReceiveTask==null) {
+                            // Each task gets its own abort flag, so a task that ReceiveTask_Stop gave
+                            // up on stays aborted when a new one is started.
+                            CancellationToken abort=(ReceiveTask_Abort=new CancellationTokenSource()).Token;
                             // LongRunning gives the task its own thread, because it blocks in
                             // Receive for as long as it runs.
-                            ReceiveTask=new Task<int>(ReceiveTask_Run, TaskCreationOptions.LongRunning);
+                            ReceiveTask=new Task<int>(() => ReceiveTask_Run(abort), TaskCreationOptions.LongRunning);
                             ReceiveTask.Start();
                         }
                     }else {
@@ -345,18 +345,19 @@ namespace AppLib.Lib.Comm {
         }
         /// <summary>
         /// Waits until connected, then loops over Receive with TotalTimeout, or 2 s when none is
-        /// set. An exception simply restarts the outer loop.
+        /// set. An exception is logged and restarts the outer loop after the same wait as a
+        /// disconnected link.
         /// </summary>
-        int ReceiveTask_Run() {
-            while(!ReceiveTask_Abort) {
+        int ReceiveTask_Run(CancellationToken abort) {
+            while(!abort.IsCancellationRequested) {
                 // Locks the same ReceiveTask object that Connect and ReceiveTask_Stop pulse.
-                while(!IsConnected && !ReceiveTask_Abort) {
+                while(!IsConnected && !abort.IsCancellationRequested) {
                     lock(ReceiveTask) {
                         Monitor.Wait(ReceiveTask,1000);
                     }
                 }
                 try {
-                    while(IsConnected && !ReceiveTask_Abort) {
+                    while(IsConnected && !abort.IsCancellationRequested) {
                         ICommProvider icomm=Provider;
                         if(icomm!=null) {
                             double tout=2.0;
@@ -368,13 +369,19 @@ namespace AppLib.Lib.Comm {
                                 ReceiveHandler(b,b.Length,ReceiveState);
                         }
                     }
-                } catch(Exception) { }
+                } catch(Exception ex) {
+                    Log.Write(ex);
+                    if(!abort.IsCancellationRequested)
+                        lock(ReceiveTask) {
+                            Monitor.Wait(ReceiveTask,1000);
+                        }
+                }
             }
             return 0;
         }
         void ReceiveTask_Stop() {
             if(ReceiveTask!=null) {
-                ReceiveTask_Abort=true;
+                ReceiveTask_Abort.Cancel();
                 lock(ReceiveTask) {
                     Monitor.Pulse(ReceiveTask);
                 }

@@ -130,16 +130,21 @@ namespace HidLibrary
         }
 
         /// <summary>
-        /// Reports not read yet and reads still waiting are dropped, no callback is called.
+        /// Reports not read yet are dropped; reads still waiting fail with NotConnected before
+        /// this returns.
         /// </summary>
         public void CloseDevice()
         {
+            ReadCallback[] waiting;
             lock (sync)
             {
                 isOpen = false;
                 inputReports.Clear();
+                waiting = pendingReads.ToArray();
                 pendingReads.Clear();
             }
+            foreach (ReadCallback callback in waiting)
+                callback(new HidDeviceData(new byte[0], HidDeviceData.ReadStatus.NotConnected));
         }
 
         /// <summary>

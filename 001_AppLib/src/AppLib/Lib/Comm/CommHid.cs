@@ -287,8 +287,10 @@ namespace AppLib.Lib.Comm
         /// <param name="data">Received data</param>
         private void readCallback(HidDeviceData data)
         {
-            // After Dispose clears hidDevice, incoming data is ignored and the read chain stops.
-            if(hidDevice!=null)
+            // After Close, Disconnect or Dispose, incoming data is ignored and the read chain stops
+            // until connectInternal starts it again. The field is read once, as Dispose may clear it.
+            HidDevice device = hidDevice;
+            if(device?.IsOpen ?? false)
             {
                 lock(asyncResultQueue)
                 {
@@ -297,7 +299,7 @@ namespace AppLib.Lib.Comm
                     // Pulse only on the empty-to-non-empty transition, since a waiter exists only
                     // when the queue was empty.
                     if(items==0) Monitor.Pulse(asyncResultQueue);
-                    hidDevice.Read(readCallback);
+                    device.Read(readCallback);
                 }
             }
         }

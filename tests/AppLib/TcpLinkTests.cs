@@ -276,5 +276,27 @@ namespace Tests.AppLib
           Assert.Single(threads);
       }
     }
+
+    [Fact]
+    public void StandardProviderIsFoundWhenAnotherWasRegisteredFirst()
+    {
+      // A domain of its own, where no lookup has been made yet.
+      AppDomain domain = AppDomain.CreateDomain("NetUtils", null, AppDomain.CurrentDomain.SetupInformation);
+      try
+      {
+        domain.DoCallBack(RegisterTaskProviderThenLookUpTcpClient);
+        Assert.Equal("CommTcpClient", domain.GetData("found"));
+      }
+      finally
+      {
+        AppDomain.Unload(domain);
+      }
+    }
+
+    static void RegisterTaskProviderThenLookUpTcpClient()
+    {
+      NetUtils.RegisterCommInterface("TASK", typeof(TaskProvider));
+      AppDomain.CurrentDomain.SetData("found", NetUtils.GetCommInterface(StringUtils.DecodeConfigString("provider=TCP_CLIENT"))?.Name);
+    }
   }
 }

@@ -66,6 +66,11 @@ namespace AppLib.Lib.Comm
 		/// </summary>
 		static SortedList<String, Type> CommInterfaceList = new SortedList<string,Type>();
 
+		/// <summary>
+		/// Set once the built-in interfaces are in CommInterfaceList
+		/// </summary>
+		static bool BuiltInInterfacesRegistered;
+
 		public static void RegisterCommInterface(String name, Type type)
 		{
 			lock (CommInterfaceList)
@@ -95,11 +100,11 @@ namespace AppLib.Lib.Comm
 			{
 				lock (CommInterfaceList)
 				{
-					// The built-in interfaces are added only while the list is empty. If anything
-					// is registered earlier through RegisterCommInterface, the built-ins are never
-					// added.
-					if (CommInterfaceList.Count == 0)
+					// The built-in interfaces are added at the first lookup, also when others were
+					// registered earlier through RegisterCommInterface.
+					if (!BuiltInInterfacesRegistered)
 					{
+						BuiltInInterfacesRegistered = true;
 						register_interfaces();
 					}
 

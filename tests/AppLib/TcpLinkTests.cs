@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -204,6 +205,8 @@ namespace Tests.AppLib
           comm.AsyncReceive = true;
           Assert.True(comm.AsyncReceive);
           Assert.True(comm.Connect());
+          Assert.Throws<InvalidOperationException>(() => comm.AsyncReceive = false);
+          Assert.True(comm.AsyncReceive);
           using(Socket peer = listener.AcceptSocket())
           {
             peer.Send(new byte[] { 1, 2, 3 });
@@ -297,6 +300,34 @@ namespace Tests.AppLib
     {
       NetUtils.RegisterCommInterface("TASK", typeof(TaskProvider));
       AppDomain.CurrentDomain.SetData("found", NetUtils.GetCommInterface(StringUtils.DecodeConfigString("provider=TCP_CLIENT"))?.Name);
+    }
+
+    [Fact]
+    public void AsyncReceiveStaysOffWhenTheAsyncDriverIsDisabled()
+    {
+      string config = Path.GetTempFileName();
+      File.WriteAllText(config, "<configuration><appSettings><add key=\"CommTcpClient.AsyncDriver\" value=\"false\" /></appSettings></configuration>");
+      AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+      setup.ConfigurationFile = config;
+      AppDomain domain = AppDomain.CreateDomain("AsyncDriver", null, setup);
+      try
+      {
+        domain.DoCallBack(SetAsyncReceiveOfTcpClient);
+        Assert.Equal("NotSupportedException False", domain.GetData("result"));
+      }
+      finally
+      {
+        AppDomain.Unload(domain);
+        File.Delete(config);
+      }
+    }
+
+    static void SetAsyncReceiveOfTcpClient()
+    {
+      ICommProvider client = new Communication("provider=TCP_CLIENT;host=127.0.0.1;port=1").Provider;
+      string thrown = "nothing";
+      try { client.AsyncReceive = true; } catch(Exception ex) { thrown = ex.GetType().Name; }
+      AppDomain.CurrentDomain.SetData("result", thrown + " " + client.AsyncReceive);
     }
   }
 }

@@ -291,16 +291,16 @@ namespace AppLib.Lib.Comm{
         public bool AsyncReceive {
             get { return AsyncReceive_; }
             set {
-                AsyncReceive_ = value;
+                // The flag is changed only after the checks, so a rejected change leaves it as it was.
                 if (value) {
-                    // AsyncReceive_ is already true when this throws, so the flag stays set even
-                    // though the exception rejected the change.
                     if (!AsyncDriver) throw new NotSupportedException("Asynchronní driver zakázán!");
+                    AsyncReceive_ = value;
                     StartAsyncReceive();
                 } else {
                     // Turning asynchronous receiving off is allowed only while disconnected,
                     // because a BeginReceive could still be pending.
                     if (IsConnected) throw new InvalidOperationException("Vlastnost AsyncReceive nemůže být nastavena na false v době kdy je aktivní asynchronní příjem");
+                    AsyncReceive_ = value;
                 }
             }
         }

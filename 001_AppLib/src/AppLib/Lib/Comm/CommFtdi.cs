@@ -699,12 +699,14 @@ namespace AppLib.Lib.Comm
                       // see the same change reported twice.
                       ComparePinState = val;
 
-                      if ((xor & BIT_4) != 0) spc |= SerialPinChange.Break;
+                      // The line status is the second byte: overrun 0x200, parity 0x400, framing
+                      // 0x800 and break 0x1000.
+                      if ((xor & (BIT_4 << 8)) != 0) spc |= SerialPinChange.Break;
                       // Error flags come from the current state, not from the change, so they are
                       // reported on every event for as long as they are set.
-                      if ((val & BIT_3) != 0) cspce |= SerialError.Frame;  // (FTDI nepopisuje línii CE flag)
-                      if ((val & BIT_1) != 0) cspce |= SerialError.RXOver;
-                      if ((val & BIT_2) != 0) cspce |= SerialError.RXParity;
+                      if ((val & (BIT_3 << 8)) != 0) cspce |= SerialError.Frame;  // (FTDI nepopisuje línii CE flag)
+                      if ((val & (BIT_1 << 8)) != 0) cspce |= SerialError.RXOver;
+                      if ((val & (BIT_2 << 8)) != 0) cspce |= SerialError.RXParity;
                       if ((xor & BIT_4) != 0) spc |= SerialPinChange.CtsChanged;
                       if ((xor & BIT_7) != 0) spc |= SerialPinChange.CDChanged;
                       if ((xor & BIT_5) != 0) spc |= SerialPinChange.DsrChanged;
@@ -905,11 +907,11 @@ namespace AppLib.Lib.Comm
 
         if (handler != null)
         {
-          AsyncEventMask |= EVENT_MODEM_STATUS_CHANGE;
+          AsyncEventMask |= EVENT_MODEM_STATUS_CHANGE | EVENT_LINE_STATUS_CHANGE;
           AsyncStartTask();
         }
         else
-          AsyncEventMask &= ~EVENT_MODEM_STATUS_CHANGE;
+          AsyncEventMask &= ~(EVENT_MODEM_STATUS_CHANGE | EVENT_LINE_STATUS_CHANGE);
 
         AsyncUpdateEvents();
       }

@@ -433,12 +433,14 @@ namespace AppLib.Lib.Comm
     /// </summary>
     public bool Close()
     {
-      // Safe to call repeatedly; after the first call it only returns true.
-      if (FtdiHandle != IntPtr.Zero)
-      {
-        FT_Close(FtdiHandle);
-        FtdiHandle = IntPtr.Zero;
-      }
+      // Safe to call repeatedly; after the first call it only returns true. The background
+      // task's lock keeps the handle open while the task calls the driver with it.
+      lock (this)
+        if (FtdiHandle != IntPtr.Zero)
+        {
+          FT_Close(FtdiHandle);
+          FtdiHandle = IntPtr.Zero;
+        }
 
       return true;
     }
@@ -636,8 +638,8 @@ namespace AppLib.Lib.Comm
         if (AsyncTask_Abort)
           return;
 
-        // A local copy keeps the same handle for the whole pass, even if the field changes
-        // meanwhile.
+        // A local copy keeps the same handle for the whole pass; under the lock it is compared
+        // with the field, so the pass ends once Close has closed it.
         var handle = FtdiHandle;
 
         if (handle != IntPtr.Zero)
@@ -652,7 +654,7 @@ namespace AppLib.Lib.Comm
             Monitor.Enter(this);
             try
             {
-              if (FT_GetStatus(handle, ref rx, ref tx, ref eventstatus) == FT_STATUS.FT_OK)
+              if (handle == FtdiHandle && FT_GetStatus(handle, ref rx, ref tx, ref eventstatus) == FT_STATUS.FT_OK)
               {
                 // Příjem
                 if (rx > 0 && AsyncReceive)  // Volat příjmovou metodu?
@@ -684,7 +686,7 @@ namespace AppLib.Lib.Comm
                   repeat = true;
                   
                   uint val = 0;
-                  if (FT_GetModemStatus(handle, ref val) == FT_STATUS.FT_OK)
+                  if (handle == FtdiHandle && FT_GetModemStatus(handle, ref val) == FT_STATUS.FT_OK)
                     if (CurrentPinHandler != null)
                     {
                       SerialPinChange spc = 0;
@@ -758,6 +760,8 @@ namespace AppLib.Lib.Comm
 
         //  Vyhození proměných, které mohou držet stav úlohy
         AsyncTask = null;
+        AsyncEventHandle.Dispose();
+        AsyncEventHandle = null;
       }
     }
 

@@ -441,8 +441,9 @@ namespace AppLib.Lib.Comm
                 int size = CommPort.BytesToRead;
                 if (size < 1) break;
                 byte[] data = new byte[size];
-                CommPort.Read(data, 0, size);
-                if (CommLog) Log.Write(LogType.COMM_RX, "{0} {1}", CommPort.PortName, StringUtils.ToHexadecimalString(data, ' ', int.MaxValue));
+                // Read may return fewer bytes than BytesToRead reported.
+                size = CommPort.Read(data, 0, size);
+                if (CommLog) Log.Write(LogType.COMM_RX, "{0} {1}", CommPort.PortName, StringUtils.ToHexadecimalString(data, ' ', size));
                 if (ReceiveHander != null) ReceiveHander(data, size, ReceiveState);
             } while (true);
         }
@@ -471,13 +472,15 @@ namespace AppLib.Lib.Comm
             // Same handler again is a no-op, which keeps the events from being subscribed twice.
             if(CurrentPinHandler!=handler)
             {
+                // A handler that replaces another one uses the events already subscribed.
+                bool subscribed = CurrentPinHandler != null;
                 CurrentPinHandler = handler;
                 // Passing null detaches both the pin and the error events.
                 if(CurrentPinHandler==null)
                 {
                     CommPort.PinChanged -= CommPort_PinChanged;
                     CommPort.ErrorReceived -= CommPort_ErrorReceived;
-                } else
+                } else if(!subscribed)
                 {
                     CommPort.PinChanged += CommPort_PinChanged;
                     CommPort.ErrorReceived += CommPort_ErrorReceived;

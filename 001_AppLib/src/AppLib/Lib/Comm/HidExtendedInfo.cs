@@ -105,6 +105,8 @@ namespace AppLib.Lib.Comm
 							};
 
 							retVal.Add(info);
+							// A device that matches several filters is listed once.
+							break;
 						}
 					}
 				}

@@ -167,8 +167,9 @@ namespace HidLibrary
         }
 
         /// <summary>
-        /// Calls callback on a pool thread with the next input report. On a closed device the
-        /// read is dropped.
+        /// Calls callback on a thread of its own with the next input report; on a pool thread it
+        /// could wait behind pool threads that other tests block. On a closed device the read is
+        /// dropped.
         /// </summary>
         public void Read(ReadCallback callback)
         {
@@ -182,7 +183,7 @@ namespace HidLibrary
 
         private static void Deliver(ReadCallback callback, byte[] report)
         {
-            ThreadPool.QueueUserWorkItem(state => callback(new HidDeviceData(report, HidDeviceData.ReadStatus.Success)));
+            new Thread(() => callback(new HidDeviceData(report, HidDeviceData.ReadStatus.Success))) { IsBackground = true }.Start();
         }
 
         /// <summary>

@@ -274,7 +274,9 @@ namespace Tests.AppLib
         comm.AsyncReceive = false;
         comm.AsyncReceive = true;
         release.Set();
-        Thread.Sleep(200);
+        for(int i = 0; i < 100 && threads.Count == 0; i++)
+          Thread.Sleep(20);
+        Thread.Sleep(100);
         lock(threads)
           Assert.Single(threads);
       }

@@ -231,7 +231,7 @@ namespace Tests.AppLib
     public void ReceiveTaskLogsAFailingReceiveAndWaitsBeforeTheNext()
     {
       int calls = 0;
-      TaskProvider provider = new TaskProvider { OnReceive = () => { Interlocked.Increment(ref calls); throw new System.IO.IOException("receive failed"); } };
+      TaskProvider provider = new TaskProvider { OnReceive = () => { Interlocked.Increment(ref calls); throw new IOException("receive failed"); } };
       Tests.UtilsLib.LogTests.WithLog(LogType.Level_Normal, LogType.Fatal, (log, special) =>
       {
         using(Communication comm = new Communication(provider))

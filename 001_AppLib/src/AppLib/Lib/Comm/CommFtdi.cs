@@ -433,12 +433,14 @@ namespace AppLib.Lib.Comm
     /// </summary>
     public bool Close()
     {
-      // Safe to call repeatedly; after the first call it only returns true.
-      if (FtdiHandle != IntPtr.Zero)
-      {
-        FT_Close(FtdiHandle);
-        FtdiHandle = IntPtr.Zero;
-      }
+      // Safe to call repeatedly; after the first call it only returns true. The background
+      // task's lock keeps the handle open while the task calls the driver with it.
+      lock (this)
+        if (FtdiHandle != IntPtr.Zero)
+        {
+          FT_Close(FtdiHandle);
+          FtdiHandle = IntPtr.Zero;
+        }
 
       return true;
     }
@@ -636,8 +638,8 @@ namespace AppLib.Lib.Comm
         if (AsyncTask_Abort)
           return;
 
-        // A local copy keeps the same handle for the whole pass, even if the field changes
-        // meanwhile.
+        // A local copy keeps the same handle for the whole pass; under the lock it is compared
+        // with the field, so the pass ends once Close has closed it.
         var handle = FtdiHandle;
 
         if (handle != IntPtr.Zero)
@@ -652,7 +654,7 @@ namespace AppLib.Lib.Comm
             Monitor.Enter(this);
             try
             {
-              if (FT_GetStatus(handle, ref rx, ref tx, ref eventstatus) == FT_STATUS.FT_OK)
+              if (handle == FtdiHandle && FT_GetStatus(handle, ref rx, ref tx, ref eventstatus) == FT_STATUS.FT_OK)
               {
                 // Příjem
                 if (rx > 0 && AsyncReceive)  // Volat příjmovou metodu?
@@ -684,7 +686,7 @@ namespace AppLib.Lib.Comm
                   repeat = true;
                   
                   uint val = 0;
-                  if (FT_GetModemStatus(handle, ref val) == FT_STATUS.FT_OK)
+                  if (handle == FtdiHandle && FT_GetModemStatus(handle, ref val) == FT_STATUS.FT_OK)
                     if (CurrentPinHandler != null)
                     {
                       SerialPinChange spc = 0;
@@ -699,12 +701,14 @@ namespace AppLib.Lib.Comm
                       // see the same change reported twice.
                       ComparePinState = val;
 
-                      if ((xor & BIT_4) != 0) spc |= SerialPinChange.Break;
+                      // The line status is the second byte: overrun 0x200, parity 0x400, framing
+                      // 0x800 and break 0x1000.
+                      if ((xor & (BIT_4 << 8)) != 0) spc |= SerialPinChange.Break;
                       // Error flags come from the current state, not from the change, so they are
                       // reported on every event for as long as they are set.
-                      if ((val & BIT_3) != 0) cspce |= SerialError.Frame;  // (FTDI nepopisuje línii CE flag)
-                      if ((val & BIT_1) != 0) cspce |= SerialError.RXOver;
-                      if ((val & BIT_2) != 0) cspce |= SerialError.RXParity;
+                      if ((val & (BIT_3 << 8)) != 0) cspce |= SerialError.Frame;  // (FTDI nepopisuje línii CE flag)
+                      if ((val & (BIT_1 << 8)) != 0) cspce |= SerialError.RXOver;
+                      if ((val & (BIT_2 << 8)) != 0) cspce |= SerialError.RXParity;
                       if ((xor & BIT_4) != 0) spc |= SerialPinChange.CtsChanged;
                       if ((xor & BIT_7) != 0) spc |= SerialPinChange.CDChanged;
                       if ((xor & BIT_5) != 0) spc |= SerialPinChange.DsrChanged;
@@ -756,6 +760,8 @@ namespace AppLib.Lib.Comm
 
         //  Vyhození proměných, které mohou držet stav úlohy
         AsyncTask = null;
+        AsyncEventHandle.Dispose();
+        AsyncEventHandle = null;
       }
     }
 
@@ -905,11 +911,11 @@ namespace AppLib.Lib.Comm
 
         if (handler != null)
         {
-          AsyncEventMask |= EVENT_MODEM_STATUS_CHANGE;
+          AsyncEventMask |= EVENT_MODEM_STATUS_CHANGE | EVENT_LINE_STATUS_CHANGE;
           AsyncStartTask();
         }
         else
-          AsyncEventMask &= ~EVENT_MODEM_STATUS_CHANGE;
+          AsyncEventMask &= ~(EVENT_MODEM_STATUS_CHANGE | EVENT_LINE_STATUS_CHANGE);
 
         AsyncUpdateEvents();
       }

@@ -757,11 +757,15 @@ namespace AppLib.Lib.Comm
         // Čekání na ukončení asynchronní úlohy
         if (!AsyncTask.Wait(2000))
           Log.Write(LogType.INTERNAL_ERROR, "CommFtdi.Dispose() chyba pži ukončování asynchronní úlohy");
+        else
+        {
+          // Released only once the task has ended; a task still running keeps waiting on it.
+          AsyncEventHandle.Dispose();
+          AsyncEventHandle = null;
+        }
 
         //  Vyhození proměných, které mohou držet stav úlohy
         AsyncTask = null;
-        AsyncEventHandle.Dispose();
-        AsyncEventHandle = null;
       }
     }
 

@@ -57,6 +57,12 @@ namespace MelroFen
         public CardInfo LastCard = new CardInfo();         // Aktualne precteni karta
 
         /// <summary>
+        /// The current file exists but could not be read at startup, so closing does not save the
+        /// empty data over it until a file is opened or saved
+        /// </summary>
+        private bool currentFileUnread;
+
+        /// <summary>
         /// Konstruktor
         /// </summary>
         public MainWindow()
@@ -158,6 +164,7 @@ namespace MelroFen
                 // open, the previous file stays current and is the one saved on close.
                 if (ret != null)
                 {
+                    currentFileUnread = false;
                     Setup.Default.FileName = fname;
                     UpdateAppTitle(fname);
                 }
@@ -198,6 +205,7 @@ namespace MelroFen
 
                 ret = true;
 
+                currentFileUnread = false;
                 Setup.Default.FileName = fname;
                 UpdateAppTitle(fname);
             }
@@ -414,10 +422,12 @@ namespace MelroFen
                 rd = OpenFile(filename, false);
 
                 // Missing or unreadable files fall back to empty data, so Data is set after
-                // loading; the empty data belongs to the file asked for, not to the last one.
+                // loading; the empty data belongs to the file asked for, not to the last one. Closing
+                // creates a missing file but leaves one that exists and was not read as it is.
                 if (rd == null)
                 {
                     rd = new ReaderData();
+                    currentFileUnread = File.Exists(filename);
                     Setup.Default.FileName = filename;
                     UpdateAppTitle(filename);
                 }
@@ -444,7 +454,8 @@ namespace MelroFen
 
             // Ulozi data do aktualniho souboru
             Data.Cards = Database;   
-            SaveFile(Setup.Default.FileName);
+            if (!currentFileUnread)
+                SaveFile(Setup.Default.FileName);
         }
 
         /// <summary>

@@ -497,8 +497,13 @@ namespace AppLib.Visual.Control
 	{
 		if (sender == SerialPort_Port) DoChange(ChangeEvent.Port);
 		if (sender == SerialPort_Parity) DoChange(ChangeEvent.Parity);
-		if (sender == SerialPort_DataBits) DoChange(ChangeEvent.DataBits);
-		if (sender == SerialPort_StopBits) DoChange(ChangeEvent.StopBits);
+		// The data and stop bits are read from the box text, which the combo box updates only after
+		// this event, so their Change is deferred as the baud rate's is.
+		if (!LockEventChange && !LocalLockEventChange)
+		{
+			if (sender == SerialPort_DataBits) SerialPort_DataBits.Dispatcher.BeginInvoke(new Action(() => DoChange(ChangeEvent.DataBits)));
+			if (sender == SerialPort_StopBits) SerialPort_StopBits.Dispatcher.BeginInvoke(new Action(() => DoChange(ChangeEvent.StopBits)));
+		}
 	}
 
 	void SerialPort_TextChanged(object sender, TextChangedEventArgs e)

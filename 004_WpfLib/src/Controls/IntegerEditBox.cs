@@ -53,15 +53,15 @@ namespace WpfLib.Controls
                     // moves back by one to stay on the same digit.
                     if (max_length() <= text.Length)
                     {
-                        int position_Renamed = tBox.SelectionStart;
+                        int caret = tBox.SelectionStart;
                         if (text.StartsWith("0"))
                         {
-                            position_Renamed--;
+                            caret--;
                             text = text.Substring(1);
                             tBox.Text = text;
                         }
                         // The caret is kept at zero or later when the removed zero was before it.
-                        tBox.SelectionStart = Math.Max(0, position_Renamed);
+                        tBox.SelectionStart = Math.Max(0, caret);
                         if (max_length() <= text.Length)
                             res = false;
                     }

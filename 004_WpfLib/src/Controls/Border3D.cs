@@ -76,15 +76,15 @@ namespace WpfLib.Controls
         private void UpdateBorder()
         {
             byte topLeft = 0xff;
-            byte bottonRight = 0x00;
+            byte bottomRight = 0x00;
             if (Invert_)
-            { topLeft = 0x00; bottonRight = 0xff; }
+            { topLeft = 0x00; bottomRight = 0xff; }
             // Null until OnInitialized runs, so property changes made earlier only take effect
             // then.
             if (TopLeftBorder != null)
                 TopLeftBorder.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)Intensity_, topLeft, topLeft, topLeft));
             if (BottomRightBorder != null)
-                BottomRightBorder.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)Intensity_, bottonRight, bottonRight, bottonRight));
+                BottomRightBorder.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)Intensity_, bottomRight, bottomRight, bottomRight));
         }
 
     }

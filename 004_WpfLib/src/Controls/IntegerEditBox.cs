@@ -121,10 +121,10 @@ namespace WpfLib.Controls
             }
         }
 
-        private void UpDownBox_UpDownClick(object sender, int index)
+        private void UpDownBox_UpDownClick(object sender, int count)
         {
             // Value clamps, so holding an arrow stops at the limit.
-            Value += index;
+            Value += count;
         }
     }
 }

@@ -13,10 +13,10 @@ namespace WpfLib.Controls
     public partial class UpDownBox : UserControl
     {
         /// <summary>
-        /// index is the signed number of steps: +1 or -1 for one click, or larger after repeats
+        /// count is the signed number of steps: +1 or -1 for one click, or larger after repeats
         /// that were batched.
         /// </summary>
-        public delegate void UpDownClickEvent(object sender, int index);
+        public delegate void UpDownClickEvent(object sender, int count);
 
         /// <summary>
         /// Defaults to the RepeatButton delay, so holding an arrow repeats with the standard

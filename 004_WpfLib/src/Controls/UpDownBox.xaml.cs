@@ -93,8 +93,8 @@ namespace WpfLib.Controls
 
         private void btnMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // A period of -1 stops the timer, so repeating ends when the button is released.
-            this.timer.Change(-1, -1);
+            // Timeout.Infinite stops the timer, so repeating ends when the button is released.
+            this.timer.Change(Timeout.Infinite, Timeout.Infinite);
             System.Windows.Input.Mouse.Capture(null);
         }
 

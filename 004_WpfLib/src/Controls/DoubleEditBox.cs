@@ -28,8 +28,8 @@ namespace WpfLib.Controls
         {
             base.ValidateEvent += new ValidateEventDelegate(DoubleEditBox_ValidateEvent);
             LostFocus += new System.Windows.RoutedEventHandler(DoubleEditBox_LostFocus);
-            FreeStringValue = 0E0;
-            MinValue = 0E0;
+            FreeStringValue = 0;
+            MinValue = 0;
             MaxValue = 100;
             MaxLength = 6;
         }

@@ -26,9 +26,9 @@ namespace UtilsLib.ThreadTools
 				return null;
 			}, state);
 			Task task = new Task(task_state=>{
-				Tuple<int, Action<bool>> state2 = task_state as Tuple<int,Action<bool>>;
-				if(state2 != null) {
-					doShutdown(state2);
+				Tuple<int, Action<bool>> shutdown = task_state as Tuple<int,Action<bool>>;
+				if(shutdown != null) {
+					doShutdown(shutdown);
 				}
 			}, state, options);
 			task.Start();

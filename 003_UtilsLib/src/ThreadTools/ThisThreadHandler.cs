@@ -27,19 +27,19 @@ namespace UtilsLib.ThreadTools
 				abort = true;
 				return null;
 			}, state);
-			ThreadPool.QueueUserWorkItem (_=>{
-				Tuple<int,Action<bool>> state2 = _ as Tuple<int,Action<bool>>;
-				if(state2 != null) {
-					lock(state2) {
-						if(state2!=null) {
+			ThreadPool.QueueUserWorkItem (obj=>{
+				Tuple<int,Action<bool>> shutdown = obj as Tuple<int,Action<bool>>;
+				if(shutdown != null) {
+					lock(shutdown) {
+						if(shutdown!=null) {
 							// Waits up to the timeout for the loop thread to finish; if it does
 							// not, the thread is aborted and this worker waits until the abort
-							// routine signals state2.
-							if(thread.Join(state2.Item1)) {
-								state2.Item2.Invoke(true);
+							// routine signals shutdown.
+							if(thread.Join(shutdown.Item1)) {
+								shutdown.Item2.Invoke(true);
 							} else {
-								AbortableThread.AsyncThreadAbort(thread, InterruptTimeout, AbortTimeout, state2);
-								Monitor.Wait(state2);
+								AbortableThread.AsyncThreadAbort(thread, InterruptTimeout, AbortTimeout, shutdown);
+								Monitor.Wait(shutdown);
 							}
 						}
 					}

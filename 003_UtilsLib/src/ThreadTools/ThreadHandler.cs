@@ -46,30 +46,30 @@ namespace UtilsLib.ThreadTools
 
 		public override void BeginShutdown( Action<bool> shutdown_action, int timeout )
 		{
-			Tuple<int,Action<bool>> wobj = new Tuple<int,Action<bool>>(timeout,shutdown_action);
+			Tuple<int,Action<bool>> state = new Tuple<int,Action<bool>>(timeout,shutdown_action);
 			// The abort runs as a message, so messages queued before shutdown are processed first.
 			Send(msg =>
 			     {
 				     Thread.CurrentThread.Abort();
 				     return null;
-			     },wobj);
-			ThreadPool.QueueUserWorkItem(state => { 
-				     Tuple<int,Action<bool>> wobj0 = state as Tuple<int,Action<bool>>; 
-				     if( wobj0 != null ) {
-					     lock( wobj0 ) {
-						     if( wobj0 != null ) {
-							     if( thread.Join(wobj0.Item1) ) {
-								     wobj0.Item2(true);
+			     },state);
+			ThreadPool.QueueUserWorkItem(obj => { 
+				     Tuple<int,Action<bool>> shutdown = obj as Tuple<int,Action<bool>>; 
+				     if( shutdown != null ) {
+					     lock( shutdown ) {
+						     if( shutdown != null ) {
+							     if( thread.Join(shutdown.Item1) ) {
+								     shutdown.Item2(true);
 							     } else {
 								     // If the thread has not finished within the timeout it is
 								     // aborted, and this work item waits on the tuple monitor.
-								     AbortableThread.AsyncThreadAbort(thread,InterruptTimeout,AbortTimeout,wobj0);
-								     Monitor.Wait(wobj0);
+								     AbortableThread.AsyncThreadAbort(thread,InterruptTimeout,AbortTimeout,shutdown);
+								     Monitor.Wait(shutdown);
 							     }
 						     }
 					     }
 				     }
-			     },wobj);
+			     },state);
 		}
 	}
 }

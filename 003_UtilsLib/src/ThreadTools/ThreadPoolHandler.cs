@@ -87,22 +87,22 @@ namespace UtilsLib.ThreadTools
 
 		public override void BeginShutdown( Action<bool> shutdown_action, int timeout )
 		{
-			Tuple<int,Action<bool>> wobj = new Tuple<int,Action<bool>>(timeout,shutdown_action);
+			Tuple<int,Action<bool>> state = new Tuple<int,Action<bool>>(timeout,shutdown_action);
 			Send(msg =>
 			     {
 						// Wakes doShutdown, which waits on the tuple.
-						lock( wobj ) {
-							Monitor.PulseAll(wobj);
+						lock( state ) {
+							Monitor.PulseAll(state);
 						}
 						Thread.CurrentThread.Abort();
 						return null;
-			     },wobj);
-			ThreadPool.QueueUserWorkItem(state => {
-						Tuple<int,Action<bool>> sth = state as Tuple<int,Action<bool>>;
-						if( sth != null ) {
-							doShutdown(sth);
+			     },state);
+			ThreadPool.QueueUserWorkItem(obj => {
+						Tuple<int,Action<bool>> shutdown = obj as Tuple<int,Action<bool>>;
+						if( shutdown != null ) {
+							doShutdown(shutdown);
 						}
-			     },wobj);
+			     },state);
 		}
 
 		protected static void doMessageCallback( object obj )

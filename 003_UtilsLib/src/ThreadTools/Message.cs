@@ -205,8 +205,8 @@ namespace UtilsLib.ThreadTools
 					// Clear first so the pooled message holds no references to user objects, then
 					// relink it.
 					msg.Clear ();
-					Message firtstMsg = messages.Target as Message;
-					msg.Next = firtstMsg;
+					Message firstMsg = messages.Target as Message;
+					msg.Next = firstMsg;
 					messages.Target = msg;
 				}
 			}

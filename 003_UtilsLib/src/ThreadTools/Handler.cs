@@ -901,11 +901,11 @@ namespace UtilsLib.ThreadTools
         {
           if (firstTimeMessage != null)
           {
-            long elapse_time = DateTime.Now.Ticks;
+            long now = DateTime.Now.Ticks;
             // Ticks are 100 ns, so this gives whole milliseconds, truncated. 15,000,000 ticks
             // ahead gives 1500. Anything under 10,000 ticks ahead gives 0 and counts as due, so
             // the worker may wake up to 1 ms early and find nothing ready yet.
-            long pause_result = (firstTimeMessage.ElapsedTime - elapse_time) / MILLISECOND_TICKS;
+            long pause_result = (firstTimeMessage.ElapsedTime - now) / MILLISECOND_TICKS;
             if (pause_result < 1L)
             {
               pause_timeout = 0;

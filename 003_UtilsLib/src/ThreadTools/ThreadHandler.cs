@@ -26,8 +26,8 @@ namespace UtilsLib.ThreadTools
 			// queued message.
 			for(;;) {
 				ProcessMessages();
-				int wt = NextTimeout;
-				messageEvent.Wait(wt);
+				int timeout = NextTimeout;
+				messageEvent.Wait(timeout);
 				// Reset comes after the wait, so a Set made while messages are processed still
 				// wakes the next wait at once.
 				messageEvent.Reset();

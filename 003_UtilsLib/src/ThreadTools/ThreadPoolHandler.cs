@@ -71,17 +71,17 @@ namespace UtilsLib.ThreadTools
 		protected void doShutdown( Tuple<int,Action<bool>> sht )
 		{
 			lock( sht ) {
-				int cnt = sht.Item1;
+				int timeout = sht.Item1;
 				// First wait gives the shutdown message the timeout to pulse; if it did not, the
 				// processing thread is aborted and a second wait of the same length gives the
 				// message a last chance. A message no longer queued has already pulsed or waits for
 				// this lock.
-				bool rsp = !IsWaiting(sht) || Monitor.Wait(sht,cnt);
+				bool rsp = !IsWaiting(sht) || Monitor.Wait(sht,timeout);
 				Thread pt = processThread;
 				if( ! rsp && pt != null ) {
 					AbortableThread.AsyncThreadAbort(pt,InterruptTimeout,AbortTimeout,null);
 				}
-				sht.Item2(rsp || Monitor.Wait(sht,cnt));
+				sht.Item2(rsp || Monitor.Wait(sht,timeout));
 			}
 		}
 

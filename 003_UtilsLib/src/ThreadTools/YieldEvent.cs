@@ -110,7 +110,7 @@ namespace UtilsLib.ThreadTools
 					if( timeout != -1 ) {
 						// Ticks are 100 ns, so dividing by 10000 gives milliseconds; for example a
 						// 50 ms timeout after 20 ms of spinning leaves 30 ms.
-						int remaining = timeout - (int)((DateTime.Now.Ticks-start_time)/10000);
+						int remaining = timeout - (int)((DateTime.Now.Ticks-start_time)/Handler.MILLISECOND_TICKS);
 						if( remaining > 0 ) {
 							Monitor.Wait(lockObject,remaining);
 						}

@@ -989,11 +989,7 @@ namespace UtilsLib.ThreadTools
         bool recalculate_wait = false;
         if (firstTimeMessage != null)
         {
-          long ticks;
-          {
-            DateTime now = DateTime.Now;
-            ticks = now.Ticks;
-          }
+          long ticks = DateTime.Now.Ticks;
           // ticks is read once, so messages that come due while earlier ones run wait for the next
           // call. The head is re-read on each pass because other threads may change the list while
           // DoMessage has the lock released.

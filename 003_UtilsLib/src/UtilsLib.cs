@@ -587,20 +587,20 @@ public static class Log
     {
       try
       {
-        string text2 = null;
+        string line = null;
         if((type & LogMode) !=0 && LogProvider != null) 
         {
-          text2 = log_text(type, text, par);
+          line = log_text(type, text, par);
           foreach(LogInterface p in LogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
         }
 
         if((type & SpecialLogMode) != 0 && SpecialLogProvider != null) 
         {
           // Formats once and shares the text between both provider lists.
-          if(text2==null) text2 = log_text(type, text, par);
+          if(line==null) line = log_text(type, text, par);
           foreach(LogInterface p in SpecialLogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
         }
       }
       catch // Log nic nemá do exception
@@ -618,19 +618,19 @@ public static class Log
     { 
       try
       {
-        string text2 = null;
+        string line = null;
         if((type & LogMode) !=0 && LogProvider != null) 
         {
-          text2 = log_text(type, text);
+          line = log_text(type, text);
           foreach(LogInterface p in LogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
         }
 
         if((type & SpecialLogMode) != 0 && SpecialLogProvider != null) 
         {
-          if(text2==null) text2 = log_text(type, text);
+          if(line==null) line = log_text(type, text);
           foreach(LogInterface p in SpecialLogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
           // This overload has no catch, so provider exceptions propagate to the caller, unlike the
           // params overload.
           return;

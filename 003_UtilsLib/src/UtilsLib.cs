@@ -702,7 +702,7 @@ public static class Log
     {
       // Nothing is built unless either mode includes Exception, because stack formatting is
       // costly.
-      if((((int)LogMode | (int)SpecialLogMode) & (int)LogType.Exception) != 0)
+      if(((LogMode | SpecialLogMode) & LogType.Exception) != 0)
       {
         StringBuilder sb = new StringBuilder(info_text);
 
@@ -770,7 +770,7 @@ public static class Log
   [Conditional("DEBUG")]
   public static void DebugAssert(bool condition, string message)
   {
-    if(!condition && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) != 0) 
+    if(!condition && ((LogMode | SpecialLogMode) & LogType.Assert) != 0) 
     {
     }
   }
@@ -778,7 +778,7 @@ public static class Log
   [Conditional("DEBUG")]
   public static void Assert(bool condition, string message)
   {
-    if(!condition && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) != 0) 
+    if(!condition && ((LogMode | SpecialLogMode) & LogType.Assert) != 0) 
     {
       // Log & show assertion
       Write(LogType.Fatal, message);
@@ -788,7 +788,7 @@ public static class Log
 
   public static void DebugAssert(Exception ex)
   {
-    if(ex != null && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) == (int)LogType.Assert)
+    if(ex != null && ((LogMode | SpecialLogMode) & LogType.Assert) == LogType.Assert)
     {
       // Log & show assertion
       Write(ex);
@@ -797,7 +797,7 @@ public static class Log
   }
   public static void Assert(Exception ex)
   {
-    if(ex != null && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) == (int)LogType.Assert)
+    if(ex != null && ((LogMode | SpecialLogMode) & LogType.Assert) == LogType.Assert)
     {
       // Log & show assertion
       Write(ex);

@@ -286,7 +286,7 @@ public class GlobalString
       // Moves past the ']' so scanning resumes after the macro; when the macro was unclosed this
       // makes last_end exceed the length and the trailing append is skipped.
       last_end++;
-      i = GetOpenBrace(value, last_end);;
+      i = GetOpenBrace(value, last_end);
     } while(i>=0);
 
     if(last_end < value.Length)

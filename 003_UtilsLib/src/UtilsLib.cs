@@ -180,16 +180,16 @@ public class GlobalString
         string name = value.Substring(start, end-start);
 
         object par = null;
-        object new_par;
+        object local_value;
         StringFunction function = null;
 
         // Local parameters take precedence over registered functions of the same name. A local
         // value that is a StringFunction is called like a registered one; any other non-null value
         // is formatted.
-        if(local_par!=null && local_par.TryGetValue(name, out new_par))
+        if(local_par!=null && local_par.TryGetValue(name, out local_value))
         {
-          function = new_par as StringFunction;
-          if(function==null) par = new_par;
+          function = local_value as StringFunction;
+          if(function==null) par = local_value;
         }
 
         if(par!=null)
@@ -273,8 +273,8 @@ public class GlobalString
             string s = function(par_list);
             if(start < last_end)
             {
-              string s2 = "{0" + value.Substring(start, last_end - start).TrimStart('[')+"}";
-              builder.AppendFormat(s2, s);
+              string format = "{0" + value.Substring(start, last_end - start).TrimStart('[')+"}";
+              builder.AppendFormat(format, s);
             }
             else
             {

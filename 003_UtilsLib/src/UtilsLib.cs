@@ -970,33 +970,33 @@ public static class StringUtils
 
     public new void Add(string key, string value)
     {
-      string key2 = GetKey(key);
+      string stored_key = GetKey(key);
 
-      if(base.ContainsKey(key2))
+      if(base.ContainsKey(stored_key))
       {
-        base[key2] = value;
+        base[stored_key] = value;
       }
       else
       {
          // An empty or whitespace value on a new key is stored as "1", so "flag;" reads as true,
          // while overwriting an existing key stores the value as given.
-         base.Add(key2, string.IsNullOrWhiteSpace(value) ? "1" : value);
+         base.Add(stored_key, string.IsNullOrWhiteSpace(value) ? "1" : value);
         LinearList.Add(key);
       }
     }
 
     public void Insert(int index, string key, string value)
     {
-      string key2 = GetKey(key);
+      string stored_key = GetKey(key);
 
-      if(base.ContainsKey(key2))
+      if(base.ContainsKey(stored_key))
       {
-        base[key2] = string.IsNullOrWhiteSpace(value) ? "1" : value;
+        base[stored_key] = string.IsNullOrWhiteSpace(value) ? "1" : value;
         LinearList_Remove(key);
       }
       else
       {
-        base.Add(key2, string.IsNullOrWhiteSpace(value) ? "1" : value);
+        base.Add(stored_key, string.IsNullOrWhiteSpace(value) ? "1" : value);
       }
       // Moves an existing key to index with its new value, or inserts a new one there.
       LinearList.Insert(index, key);
@@ -1004,12 +1004,12 @@ public static class StringUtils
 
     public new void Remove(string key)
     {
-      string key2 = GetKey(key);
+      string stored_key = GetKey(key);
 
-      if(base.ContainsKey(key2))
+      if(base.ContainsKey(stored_key))
       {
         LinearList_Remove(key);
-        base.Remove(key2);
+        base.Remove(stored_key);
       }
 
     }
@@ -1022,12 +1022,12 @@ public static class StringUtils
       }
       set
       {
-        string key2 = GetKey(key);
+        string stored_key = GetKey(key);
 
-        if(!base.ContainsKey(key2))
+        if(!base.ContainsKey(stored_key))
           LinearList.Add(key);
 
-        base[key2]=value;
+        base[stored_key]=value;
       }
     }
 

@@ -1053,14 +1053,14 @@ public static class StringUtils
       result = false;
       if(ContainsKey(param))
       {
-        int result2;
+        int number;
         string value = this[param];
         if(bool.TryParse(value, out result))
           return true;
-        if(int.TryParse(value, out result2))
+        if(int.TryParse(value, out number))
         {
           // Numeric values count as true only when greater than zero.
-          result = result2 > 0;
+          result = number > 0;
           return true;
         }
       }
@@ -1068,10 +1068,10 @@ public static class StringUtils
     }
     public bool Get(string param, ref bool result)
     {
-      bool result2;
-      if(GetBool(param, out result2))
+      bool value;
+      if(GetBool(param, out value))
       {
-        result = result2;
+        result = value;
         return true;
       }
       return false;
@@ -1084,10 +1084,10 @@ public static class StringUtils
     }
     public bool Get(string param, ref int result)
     {
-      int result2;
-      if(GetInt(param, out result2))
+      int value;
+      if(GetInt(param, out value))
       {
-        result = result2;
+        result = value;
         return true;
       }
       return false;
@@ -1100,10 +1100,10 @@ public static class StringUtils
     }
     public bool Get(string param, ref double result)
     {
-      double result2;
-      if(GetDouble(param, out result2))
+      double value;
+      if(GetDouble(param, out value))
       {
-        result = result2;
+        result = value;
         return true;
       }
       return false;

@@ -180,16 +180,16 @@ public class GlobalString
         string name = value.Substring(start, end-start);
 
         object par = null;
-        object new_par;
+        object local_value;
         StringFunction function = null;
 
         // Local parameters take precedence over registered functions of the same name. A local
         // value that is a StringFunction is called like a registered one; any other non-null value
         // is formatted.
-        if(local_par!=null && local_par.TryGetValue(name, out new_par))
+        if(local_par!=null && local_par.TryGetValue(name, out local_value))
         {
-          function = new_par as StringFunction;
-          if(function==null) par = new_par;
+          function = local_value as StringFunction;
+          if(function==null) par = local_value;
         }
 
         if(par!=null)
@@ -273,8 +273,8 @@ public class GlobalString
             string s = function(par_list);
             if(start < last_end)
             {
-              string s2 = "{0" + value.Substring(start, last_end - start).TrimStart('[')+"}";
-              builder.AppendFormat(s2, s);
+              string format = "{0" + value.Substring(start, last_end - start).TrimStart('[')+"}";
+              builder.AppendFormat(format, s);
             }
             else
             {
@@ -286,7 +286,7 @@ public class GlobalString
       // Moves past the ']' so scanning resumes after the macro; when the macro was unclosed this
       // makes last_end exceed the length and the trailing append is skipped.
       last_end++;
-      i = GetOpenBrace(value, last_end);;
+      i = GetOpenBrace(value, last_end);
     } while(i>=0);
 
     if(last_end < value.Length)
@@ -587,20 +587,20 @@ public static class Log
     {
       try
       {
-        string text2 = null;
+        string line = null;
         if((type & LogMode) !=0 && LogProvider != null) 
         {
-          text2 = log_text(type, text, par);
+          line = log_text(type, text, par);
           foreach(LogInterface p in LogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
         }
 
         if((type & SpecialLogMode) != 0 && SpecialLogProvider != null) 
         {
           // Formats once and shares the text between both provider lists.
-          if(text2==null) text2 = log_text(type, text, par);
+          if(line==null) line = log_text(type, text, par);
           foreach(LogInterface p in SpecialLogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
         }
       }
       catch // Log nic nemá do exception
@@ -618,19 +618,19 @@ public static class Log
     { 
       try
       {
-        string text2 = null;
+        string line = null;
         if((type & LogMode) !=0 && LogProvider != null) 
         {
-          text2 = log_text(type, text);
+          line = log_text(type, text);
           foreach(LogInterface p in LogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
         }
 
         if((type & SpecialLogMode) != 0 && SpecialLogProvider != null) 
         {
-          if(text2==null) text2 = log_text(type, text);
+          if(line==null) line = log_text(type, text);
           foreach(LogInterface p in SpecialLogProvider)
-            p.Write(type, text2);
+            p.Write(type, line);
           // This overload has no catch, so provider exceptions propagate to the caller, unlike the
           // params overload.
           return;
@@ -702,7 +702,7 @@ public static class Log
     {
       // Nothing is built unless either mode includes Exception, because stack formatting is
       // costly.
-      if((((int)LogMode | (int)SpecialLogMode) & (int)LogType.Exception) != 0)
+      if(((LogMode | SpecialLogMode) & LogType.Exception) != 0)
       {
         StringBuilder sb = new StringBuilder(info_text);
 
@@ -770,7 +770,7 @@ public static class Log
   [Conditional("DEBUG")]
   public static void DebugAssert(bool condition, string message)
   {
-    if(!condition && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) != 0) 
+    if(!condition && ((LogMode | SpecialLogMode) & LogType.Assert) != 0) 
     {
     }
   }
@@ -778,7 +778,7 @@ public static class Log
   [Conditional("DEBUG")]
   public static void Assert(bool condition, string message)
   {
-    if(!condition && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) != 0) 
+    if(!condition && ((LogMode | SpecialLogMode) & LogType.Assert) != 0) 
     {
       // Log & show assertion
       Write(LogType.Fatal, message);
@@ -788,7 +788,7 @@ public static class Log
 
   public static void DebugAssert(Exception ex)
   {
-    if(ex != null && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) == (int)LogType.Assert)
+    if(ex != null && ((LogMode | SpecialLogMode) & LogType.Assert) == LogType.Assert)
     {
       // Log & show assertion
       Write(ex);
@@ -797,7 +797,7 @@ public static class Log
   }
   public static void Assert(Exception ex)
   {
-    if(ex != null && (((int)LogMode | (int)SpecialLogMode) & (int)LogType.Assert) == (int)LogType.Assert)
+    if(ex != null && ((LogMode | SpecialLogMode) & LogType.Assert) == LogType.Assert)
     {
       // Log & show assertion
       Write(ex);
@@ -970,33 +970,33 @@ public static class StringUtils
 
     public new void Add(string key, string value)
     {
-      string key2 = GetKey(key);
+      string stored_key = GetKey(key);
 
-      if(base.ContainsKey(key2))
+      if(base.ContainsKey(stored_key))
       {
-        base[key2] = value;
+        base[stored_key] = value;
       }
       else
       {
          // An empty or whitespace value on a new key is stored as "1", so "flag;" reads as true,
          // while overwriting an existing key stores the value as given.
-         base.Add(key2, string.IsNullOrWhiteSpace(value) ? "1" : value);
+         base.Add(stored_key, string.IsNullOrWhiteSpace(value) ? "1" : value);
         LinearList.Add(key);
       }
     }
 
     public void Insert(int index, string key, string value)
     {
-      string key2 = GetKey(key);
+      string stored_key = GetKey(key);
 
-      if(base.ContainsKey(key2))
+      if(base.ContainsKey(stored_key))
       {
-        base[key2] = string.IsNullOrWhiteSpace(value) ? "1" : value;
+        base[stored_key] = string.IsNullOrWhiteSpace(value) ? "1" : value;
         LinearList_Remove(key);
       }
       else
       {
-        base.Add(key2, string.IsNullOrWhiteSpace(value) ? "1" : value);
+        base.Add(stored_key, string.IsNullOrWhiteSpace(value) ? "1" : value);
       }
       // Moves an existing key to index with its new value, or inserts a new one there.
       LinearList.Insert(index, key);
@@ -1004,12 +1004,12 @@ public static class StringUtils
 
     public new void Remove(string key)
     {
-      string key2 = GetKey(key);
+      string stored_key = GetKey(key);
 
-      if(base.ContainsKey(key2))
+      if(base.ContainsKey(stored_key))
       {
         LinearList_Remove(key);
-        base.Remove(key2);
+        base.Remove(stored_key);
       }
 
     }
@@ -1022,12 +1022,12 @@ public static class StringUtils
       }
       set
       {
-        string key2 = GetKey(key);
+        string stored_key = GetKey(key);
 
-        if(!base.ContainsKey(key2))
+        if(!base.ContainsKey(stored_key))
           LinearList.Add(key);
 
-        base[key2]=value;
+        base[stored_key]=value;
       }
     }
 
@@ -1053,14 +1053,14 @@ public static class StringUtils
       result = false;
       if(ContainsKey(param))
       {
-        int result2;
+        int number;
         string value = this[param];
         if(bool.TryParse(value, out result))
           return true;
-        if(int.TryParse(value, out result2))
+        if(int.TryParse(value, out number))
         {
           // Numeric values count as true only when greater than zero.
-          result = result2 > 0;
+          result = number > 0;
           return true;
         }
       }
@@ -1068,10 +1068,10 @@ public static class StringUtils
     }
     public bool Get(string param, ref bool result)
     {
-      bool result2;
-      if(GetBool(param, out result2))
+      bool value;
+      if(GetBool(param, out value))
       {
-        result = result2;
+        result = value;
         return true;
       }
       return false;
@@ -1084,10 +1084,10 @@ public static class StringUtils
     }
     public bool Get(string param, ref int result)
     {
-      int result2;
-      if(GetInt(param, out result2))
+      int value;
+      if(GetInt(param, out value))
       {
-        result = result2;
+        result = value;
         return true;
       }
       return false;
@@ -1100,10 +1100,10 @@ public static class StringUtils
     }
     public bool Get(string param, ref double result)
     {
-      double result2;
-      if(GetDouble(param, out result2))
+      double value;
+      if(GetDouble(param, out value))
       {
-        result = result2;
+        result = value;
         return true;
       }
       return false;

@@ -71,38 +71,38 @@ namespace UtilsLib.ThreadTools
 		protected void doShutdown( Tuple<int,Action<bool>> sht )
 		{
 			lock( sht ) {
-				int cnt = sht.Item1;
+				int timeout = sht.Item1;
 				// First wait gives the shutdown message the timeout to pulse; if it did not, the
 				// processing thread is aborted and a second wait of the same length gives the
 				// message a last chance. A message no longer queued has already pulsed or waits for
 				// this lock.
-				bool rsp = !IsWaiting(sht) || Monitor.Wait(sht,cnt);
+				bool rsp = !IsWaiting(sht) || Monitor.Wait(sht,timeout);
 				Thread pt = processThread;
 				if( ! rsp && pt != null ) {
 					AbortableThread.AsyncThreadAbort(pt,InterruptTimeout,AbortTimeout,null);
 				}
-				sht.Item2(rsp || Monitor.Wait(sht,cnt));
+				sht.Item2(rsp || Monitor.Wait(sht,timeout));
 			}
 		}
 
 		public override void BeginShutdown( Action<bool> shutdown_action, int timeout )
 		{
-			Tuple<int,Action<bool>> wobj = new Tuple<int,Action<bool>>(timeout,shutdown_action);
+			Tuple<int,Action<bool>> state = new Tuple<int,Action<bool>>(timeout,shutdown_action);
 			Send(msg =>
 			     {
 						// Wakes doShutdown, which waits on the tuple.
-						lock( wobj ) {
-							Monitor.PulseAll(wobj);
+						lock( state ) {
+							Monitor.PulseAll(state);
 						}
 						Thread.CurrentThread.Abort();
 						return null;
-			     },wobj);
-			ThreadPool.QueueUserWorkItem(state => {
-						Tuple<int,Action<bool>> sth = state as Tuple<int,Action<bool>>;
-						if( sth != null ) {
-							doShutdown(sth);
+			     },state);
+			ThreadPool.QueueUserWorkItem(obj => {
+						Tuple<int,Action<bool>> shutdown = obj as Tuple<int,Action<bool>>;
+						if( shutdown != null ) {
+							doShutdown(shutdown);
 						}
-			     },wobj);
+			     },state);
 		}
 
 		protected static void doMessageCallback( object obj )

@@ -31,7 +31,7 @@ namespace Tests.AppLib
       public bool SetParameters(StringUtils.ConfigParams cfg_par) { return true; }
       public byte[] Receive(double timeout) { return OnReceive(); }
       public void Transmit(byte[] buffer, int size, double timeout) { }
-      public void Purge(PurgMode mode) { }
+      public void Purge(PurgeMode mode) { }
       public void SetAsyncReceiveHandler(ICommProvider_Delegates.AsyncReceiveDelegate handler, object state) { }
       public bool Connect() { return true; }
       public bool Disconnect() { return true; }

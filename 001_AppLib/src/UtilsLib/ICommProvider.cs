@@ -24,7 +24,7 @@ namespace UtilsLib {
 	/// <summary>
 	/// The values are distinct bits, so several modes can be combined in one Purge call.
 	/// </summary>
-	public enum PurgMode {
+	public enum PurgeMode {
 		Transmit = 1,
 		Receive = 2,
 		BeforeTransmit = 4,
@@ -52,7 +52,7 @@ namespace UtilsLib {
 		byte[] Receive(double timeout);
 		void Transmit(byte[] buffer, int size, double timeout);
 
-		void Purge(PurgMode mode);
+		void Purge(PurgeMode mode);
 
 		#region Async receive
 

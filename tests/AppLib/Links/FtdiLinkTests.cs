@@ -38,7 +38,7 @@ namespace Tests.AppLib
                 Assert.Empty(link.Receive(0.05));
 
                 link.Transmit(new byte[] { 1, 2 });
-                link.Purge(PurgMode.Receive);
+                link.Purge(PurgeMode.Receive);
                 Assert.Equal(0, link.Provider.Ready);
                 Assert.Empty(link.Receive(0.05));
             }

@@ -531,15 +531,15 @@ namespace AppLib.Lib.Comm
     /// Purges rx a/nebo tx buffers in the device.
     /// </summary>
     /// <param name="mode">Režim čištění bufferů</param>
-    public void Purge(PurgMode mode)
+    public void Purge(PurgeMode mode)
     {
       uint fl = 0;
 
       // Both flags can be combined to clear both directions in one call. When the port is closed,
       // nothing is sent to the driver.
-      if ((mode & PurgMode.Receive) != 0)
+      if ((mode & PurgeMode.Receive) != 0)
         fl |= FT_PURGE_RX;
-      if ((mode & PurgMode.Transmit) != 0)
+      if ((mode & PurgeMode.Transmit) != 0)
         fl |= FT_PURGE_TX;
 
       if (FtdiHandle != IntPtr.Zero)

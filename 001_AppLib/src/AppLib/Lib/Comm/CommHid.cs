@@ -233,7 +233,7 @@ namespace AppLib.Lib.Comm
         /// Purge function - nothing to do
         /// </summary>
         /// <param name="mode">Nuot used</param>
-        public void Purge(PurgMode mode)
+        public void Purge(PurgeMode mode)
         {
         }
         /// <summary>

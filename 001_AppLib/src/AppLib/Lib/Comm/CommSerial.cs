@@ -190,7 +190,7 @@ namespace AppLib.Lib.Comm
         /// Purge
         /// </summary>
         /// <param name="mode">Mode, not used in current implementation</param>
-        public void Purge(PurgMode mode)
+        public void Purge(PurgeMode mode)
         {
         }
         #endregion

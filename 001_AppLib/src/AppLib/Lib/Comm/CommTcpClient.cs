@@ -220,7 +220,7 @@ namespace AppLib.Lib.Comm{
 		/// <summary>
 		/// TCP keeps no FIFO that this class could purge, so the method does nothing.
 		/// </summary>
-		public void Purge(PurgMode mode) {
+		public void Purge(PurgeMode mode) {
 		}
 
 		/// <summary>

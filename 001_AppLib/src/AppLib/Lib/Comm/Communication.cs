@@ -179,13 +179,13 @@ namespace AppLib.Lib.Comm {
         /// <summary>
         /// Vyèistí spolupracující FIFO bufery datového kanálu
         /// </summary>
-        public void Purge(PurgMode mode) {
+        public void Purge(PurgeMode mode) {
 			if (Provider != null) {
 				lock (Provider) {
 					Provider.Purge(mode);
-					if((mode & (PurgMode.Transmit))!=0)
+					if((mode & (PurgeMode.Transmit))!=0)
 						LastTrasnmitBytes=0;
-                    if ((mode & (PurgMode.Receive | PurgMode.DriverReceiveBuffer)) != 0) {
+                    if ((mode & (PurgeMode.Receive | PurgeMode.DriverReceiveBuffer)) != 0) {
                         ReceiveBuffer_index = 0;
                         ReceiveBuffer = null;
                     }

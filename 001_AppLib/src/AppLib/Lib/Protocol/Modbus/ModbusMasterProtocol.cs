@@ -463,13 +463,13 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			int m = 0;
 			// m receives the address inside the table and moves forward one block at a time during
 			// split reads.
-			TableType confin = DecodeTable(address, out m);
-			switch (confin)
+			TableType table = DecodeTable(address, out m);
+			switch (table)
 			{
 			case TableType.DiscreteOutputCoils:
 			case TableType.DiscreteInputContacts:
 				{
-					int fc = (confin == TableType.DiscreteInputContacts) ? 
+					int fc = (table == TableType.DiscreteInputContacts) ? 
 						fcReadInputStatus : fcReadCoilStatus;
 					// Requests larger than MaxReadBits are split into blocks of at most
 					// MaxReadBits, e.g. 300 bits with a limit of 128 give 128, 128 and 44.
@@ -503,19 +503,18 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			case TableType.AnalogInputRegisters:
 			case TableType.AnalogOutputHoldingRegisters:
 				{
-					int fc = (confin == TableType.AnalogInputRegisters) ? 
+					int fc = (table == TableType.AnalogInputRegisters) ? 
 						fcReadInputRegister : fcReadHoldingRegister;
 					// Register tables are reported as bits, where a nonzero register gives true.
 					if (count <= MaxReadRegisters)
 					{
-						// ushopValue is the name used here for the registers that were read.
-						ushort[] ushopValue = ReadRegisterStatus(fc, slave, m, count);
-						if (ushopValue != null)
+						ushort[] ushort_value = ReadRegisterStatus(fc, slave, m, count);
+						if (ushort_value != null)
 						{
-							value = new bool[ushopValue.Length];
-							for (int i = 0; i < ushopValue.Length; i++)
+							value = new bool[ushort_value.Length];
+							for (int i = 0; i < ushort_value.Length; i++)
 							{
-								value[i] = (ushopValue[i] != 0) ? true : false;
+								value[i] = (ushort_value[i] != 0) ? true : false;
 							}
 							result = true;
 						}
@@ -527,16 +526,16 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 						while (index < count)
 						{
 							int block = Math.Min(count - index, MaxReadRegisters);
-							ushort[] ushopValue = ReadRegisterStatus(fc, slave, m, block);
-							if ((ushopValue == null) || 
-								(ushopValue.Length != block))
+							ushort[] ushort_value = ReadRegisterStatus(fc, slave, m, block);
+							if ((ushort_value == null) || 
+								(ushort_value.Length != block))
 							{
 								value = null;
 								break;
 							}
-							for (int i = 0; i < ushopValue.Length; i++)
+							for (int i = 0; i < ushort_value.Length; i++)
 							{
-								value[index + i] = (ushopValue[i] != 0) ? true : false;
+								value[index + i] = (ushort_value[i] != 0) ? true : false;
 							}
 							index += block;
 							m += block;
@@ -553,8 +552,8 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			bool result = false;
 			value = null;
 			int m = 0;
-			TableType confin = DecodeTable(address, out m);
-			switch (confin)
+			TableType table = DecodeTable(address, out m);
+			switch (table)
 			{
 			case TableType.InvalidTable:
 				{
@@ -563,7 +562,7 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			case TableType.DiscreteOutputCoils:
 			case TableType.DiscreteInputContacts:
 				{
-					int fc = (confin == TableType.DiscreteInputContacts) ? 
+					int fc = (table == TableType.DiscreteInputContacts) ? 
 						fcReadInputStatus : fcReadCoilStatus;
 					// Bit tables are reported as registers holding 0 or 1.
 					if (count <= MaxReadBits)
@@ -606,7 +605,7 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			case TableType.AnalogInputRegisters:
 			case TableType.AnalogOutputHoldingRegisters:
 				{
-					int fc = (confin == TableType.AnalogInputRegisters) ? 
+					int fc = (table == TableType.AnalogInputRegisters) ? 
 						fcReadInputRegister : fcReadHoldingRegister;
 					if (count <= MaxReadRegisters)
 					{

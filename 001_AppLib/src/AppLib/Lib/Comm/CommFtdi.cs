@@ -690,7 +690,7 @@ namespace AppLib.Lib.Comm
                     if (CurrentPinHandler != null)
                     {
                       SerialPinChange spc = 0;
-                      SerialError cspce = 0;
+                      SerialError err = 0;
 
                       // XOR marks the lines that changed since the last report. For example, a
                       // previous state of 0x10 and a new state of 0x30 give 0x20, which reports
@@ -706,9 +706,9 @@ namespace AppLib.Lib.Comm
                       if ((xor & (BIT_4 << 8)) != 0) spc |= SerialPinChange.Break;
                       // Error flags come from the current state, not from the change, so they are
                       // reported on every event for as long as they are set.
-                      if ((val & (BIT_3 << 8)) != 0) cspce |= SerialError.Frame;  // (FTDI nepopisuje línii CE flag)
-                      if ((val & (BIT_1 << 8)) != 0) cspce |= SerialError.RXOver;
-                      if ((val & (BIT_2 << 8)) != 0) cspce |= SerialError.RXParity;
+                      if ((val & (BIT_3 << 8)) != 0) err |= SerialError.Frame;  // (FTDI nepopisuje línii CE flag)
+                      if ((val & (BIT_1 << 8)) != 0) err |= SerialError.RXOver;
+                      if ((val & (BIT_2 << 8)) != 0) err |= SerialError.RXParity;
                       if ((xor & BIT_4) != 0) spc |= SerialPinChange.CtsChanged;
                       if ((xor & BIT_7) != 0) spc |= SerialPinChange.CDChanged;
                       if ((xor & BIT_5) != 0) spc |= SerialPinChange.DsrChanged;
@@ -718,7 +718,7 @@ namespace AppLib.Lib.Comm
                         try
                         {
                           Monitor.Exit(this);
-                          CurrentPinHandler(this, spc, cspce);
+                          CurrentPinHandler(this, spc, err);
                         }
                         finally
                         {

@@ -233,7 +233,7 @@ namespace AppLib.Lib.Comm {
 						rr = Swap(rr);
 						break;
 					default:
-						rr = (uint)Swap((UInt16)rr);
+						rr = Swap((UInt16)rr);
 						break;
 				}
 
@@ -258,7 +258,7 @@ namespace AppLib.Lib.Comm {
 				// The mask is needed because a left shift in uint keeps bits above the CRC width.
 				crc = (crc ^ ((uint)CrcBitrev[ data[offset++] ] << (CrcWidth - 8))) & CrcMask;
 				byte data1 = (byte)(crc >> (CrcWidth - 8));
-				crc = ((crc << 8) ^ (uint)CrcTab[ data1 ]) & CrcMask;
+				crc = ((crc << 8) ^ CrcTab[ data1 ]) & CrcMask;
 			}
 			return Result(crc);
 		}
@@ -280,7 +280,7 @@ namespace AppLib.Lib.Comm {
 		/// </summary>
 		public UInt32 Update(byte data)
 		{
-			CrcState = ((CrcState << 8) ^ (uint)CrcTab[ ((CrcState >> (CrcWidth - 8)) ^ CrcBitrev[data]) & 0xFF ]) & CrcMask;
+			CrcState = ((CrcState << 8) ^ CrcTab[ ((CrcState >> (CrcWidth - 8)) ^ CrcBitrev[data]) & 0xFF ]) & CrcMask;
 			return Result(CrcState);
 		}
 
@@ -288,7 +288,7 @@ namespace AppLib.Lib.Comm {
 		{
 			for (; length > 0; length--)
 			{
-				CrcState = ( (CrcState << 8) ^ (uint)CrcTab[((CrcState >> (CrcWidth - 8)) ^ CrcBitrev[data[offset++]]) & 0xFF]) & CrcMask;
+				CrcState = ( (CrcState << 8) ^ CrcTab[((CrcState >> (CrcWidth - 8)) ^ CrcBitrev[data[offset++]]) & 0xFF]) & CrcMask;
 			}
 
 			return Result(CrcState);

@@ -108,7 +108,7 @@ namespace AppLib.Lib.Comm
                     {
                         // Example: VID 0x2047 and PID 0x301 give 0x20470301, which is
                         // MSP430ReportEncoder.VID_PID.
-                        int vid_pid = (int)hidDevice.Attributes.VendorId << 16 | hidDevice.Attributes.ProductId;
+                        int vid_pid = hidDevice.Attributes.VendorId << 16 | hidDevice.Attributes.ProductId;
                         if (registeredEncoders.ContainsKey(vid_pid)) enc = registeredEncoders[vid_pid];
                     }
                     // With no device or no registered match, the default encoder is returned, so
@@ -407,7 +407,7 @@ namespace AppLib.Lib.Comm
         {
             // Byte 0 is the report ID and byte 1 the payload length; the length must fit after the
             // two header bytes. Example: a 64-byte report with length 10 yields bytes 2..11.
-            if (data.Length >= 3 && (int)data[1] <= data.Length - 2) return UtilsLib.Lib.SubArray(data, 2, (int)data[1]);
+            if (data.Length >= 3 && data[1] <= data.Length - 2) return UtilsLib.Lib.SubArray(data, 2, data[1]);
             return new byte[0];
         }
         /// <summary>
@@ -423,7 +423,7 @@ namespace AppLib.Lib.Comm
             byte[] res;
             // One report carries at most the device's output report length less the two header
             // bytes. Example: 100 bytes with a length of 64 give chunks of 62 and 38.
-            int s = Math.Min(length, (int)device.Capabilities.OutputReportByteLength - 2);
+            int s = Math.Min(length, device.Capabilities.OutputReportByteLength - 2);
             if (s <= 0)
             {
                 res = new byte[0];
@@ -436,7 +436,7 @@ namespace AppLib.Lib.Comm
                 res[0] = DATA_REPORT;
                 // The length fits in one byte only while the output report length stays at or
                 // below 255.
-                res[1] = (byte)(int)s;
+                res[1] = (byte)s;
                 Array.Copy(data, offset, res, 2, s);
                 offset += s;
                 length -= s;

@@ -228,20 +228,20 @@ namespace AppLib.Lib.Device
                // value text. A 61-byte payload gives 2 values, and trailing bytes beyond whole
                // records are ignored.
                int count = (bb.Count -1) / 30;
-               int si = (int)bb.Read_Byte();
+               int si = bb.Read_Byte();
                values = new SensorValue[count];
                for (int i = 0; i < count; i++)
                {
                    SensorValue item = new SensorValue();
                    item.SensorNumber = si;
-                   item.ValueNumber = (int)bb.Read_Byte();
-                   item.Type = (int)bb.Read_Byte();
-                   item.Status = (int)bb.Read_Byte();
-                   item.Unit = (int)bb.Read_Byte();
+                   item.ValueNumber = bb.Read_Byte();
+                   item.Type = bb.Read_Byte();
+                   item.Status = bb.Read_Byte();
+                   item.Unit = bb.Read_Byte();
                    item.UnitText = bb.Read_String(10, Encoding.UTF8);
                    // Both numeric fields are big-endian, unlike the counter reply, which uses the
                    // default byte order of Read_UInt32 and Read_Single.
-                   item.ValueInt = (int)bb.Read_Int16_BE();
+                   item.ValueInt = bb.Read_Int16_BE();
                    item.Value =  bb.Read_Single_BE();
                    item.ValueText = bb.Read_String(10, Encoding.UTF8);
                    values[i] = item;

@@ -64,7 +64,7 @@ namespace AppLib.Lib.Device
             return spinel.MasterSendAndReceive(addr, 0x20, out_list(new ByteBuffer(), outputs).ToArray(), out data);
         }
 
-        public int SetOutputs(bool[] outputs) { return SetOutputs(Protocol, (int) Address, outputs); }
+        public int SetOutputs(bool[] outputs) { return SetOutputs(Protocol, Address, outputs); }
 
         /// <summary>
         /// Dočasně nastaví výstupy na zařízení.
@@ -89,7 +89,7 @@ namespace AppLib.Lib.Device
             return spinel.MasterSendAndReceive(addr, INST_PULSE_OUTPUT, pars.ToArray(), out data);
         }
 
-        public int PulseOutputs(int time, params object[] outputs) { return PulseOutputs(Protocol, (int)Address, time, outputs); }
+        public int PulseOutputs(int time, params object[] outputs) { return PulseOutputs(Protocol, Address, time, outputs); }
 
         static public int PulseOutputs(SpinelProtocol spinel, int addr, int time, OutputTimeout[] outputs)
         {
@@ -109,7 +109,7 @@ namespace AppLib.Lib.Device
             return spinel.MasterSendAndReceive(addr, INST_PULSE_OUTPUT, pars.ToArray(), out data);
         }
         
-        public int PulseOutputs(int time, OutputTimeout[] outputs) { return PulseOutputs(Protocol, (int)Address, time, outputs); }
+        public int PulseOutputs(int time, OutputTimeout[] outputs) { return PulseOutputs(Protocol, Address, time, outputs); }
 
         static public int PulseOutputs(SpinelProtocol spinel, int addr, int time, IList<OutputTimeout> outputs)
         {
@@ -117,7 +117,7 @@ namespace AppLib.Lib.Device
             return PulseOutputs(spinel, addr, time, outa);
         }
 
-        public int PulseOutputs(int time, IList<OutputTimeout> outputs) { return PulseOutputs(Protocol, (int)Address, time, outputs); }
+        public int PulseOutputs(int time, IList<OutputTimeout> outputs) { return PulseOutputs(Protocol, Address, time, outputs); }
 
         static public int GetOutputsTime(SpinelProtocol spinel, int addr, int output, out List<OutputTimeout> outputs)
         {
@@ -146,7 +146,7 @@ namespace AppLib.Lib.Device
             return err;
         }
 
-        public int GetOutputsTime(int output, out List<OutputTimeout> outputs) { return GetOutputsTime(Protocol, (int)Address, output, out outputs); }
+        public int GetOutputsTime(int output, out List<OutputTimeout> outputs) { return GetOutputsTime(Protocol, Address, output, out outputs); }
 
         static public int GetOutputsTime(SpinelProtocol spinel, int addr, int output, out OutputTimeout[] outputs)
         {
@@ -165,7 +165,7 @@ namespace AppLib.Lib.Device
             }            
         }
 
-        public int GetOutputsTime(int output, out OutputTimeout[] outputs) { return GetOutputsTime(Protocol, (int)Address, output, out outputs); }
+        public int GetOutputsTime(int output, out OutputTimeout[] outputs) { return GetOutputsTime(Protocol, Address, output, out outputs); }
         
         /// <summary>
         /// Načte stavy a teploty ze zadaných vstupů.
@@ -203,7 +203,7 @@ namespace AppLib.Lib.Device
             return err;
         }
 
-        public int GetTemperature(byte[] inputs, out bool[] states, out double[] temperatures) { return GetTemperature(Protocol, (int)Address, inputs, out states, out temperatures); }
+        public int GetTemperature(byte[] inputs, out bool[] states, out double[] temperatures) { return GetTemperature(Protocol, Address, inputs, out states, out temperatures); }
 
         #endregion
 

@@ -258,7 +258,7 @@ namespace AppLib.Lib.Device
             return err;
         }
 
-        public int Measure(out MeasureResult[] data) { return Measure(Protocol, (int)Address, out data); }
+        public int Measure(out MeasureResult[] data) { return Measure(Protocol, Address, out data); }
 
         /// <summary>
         /// Načte data jako v Instrukci INST_MEASURE_EXT.
@@ -295,7 +295,7 @@ namespace AppLib.Lib.Device
             return err;
         }
 
-        public int MeasureExt(out MeasureResultExt[] data) { return MeasureExt(Protocol, (int)Address, out data); }
+        public int MeasureExt(out MeasureResultExt[] data) { return MeasureExt(Protocol, Address, out data); }
 
         /// <summary>
         /// Načte data o seriovém číslu - Instrukce INST_SERIAL_NUMBER.
@@ -328,7 +328,7 @@ namespace AppLib.Lib.Device
         /// Načte data o seriovém číslu.
         /// </summary>
         /// <param name="info"></param>
-        public int GetSnInfo(out SnInfo info) { return GetSnInfo(Protocol, (int)Address, out info); }
+        public int GetSnInfo(out SnInfo info) { return GetSnInfo(Protocol, Address, out info); }
 
         /// <summary>
         /// Načte čas - Instrukce INST_TIME_READ.
@@ -355,7 +355,7 @@ namespace AppLib.Lib.Device
         }
 
 
-        public int GetTime(out DateTime date) { return GetTime(Protocol, (int)Address, out date); }
+        public int GetTime(out DateTime date) { return GetTime(Protocol, Address, out date); }
 
         #endregion
     }

@@ -916,7 +916,7 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			}
 			// Counts usable bits as the smaller of the declared byte count and the bytes actually
 			// received, so a short reply cannot cause a read past the array.
-			int dataLength = 8 * Math.Min((int)data[offset + 2], data.Length - offset - 3);
+			int dataLength = 8 * Math.Min(data[offset + 2], data.Length - offset - 3);
 			if (dataLength < coil_count)
 			{
        	UtilsLib.Log.Write(UtilsLib.LogType.DebugLevel2,
@@ -949,7 +949,7 @@ public abstract partial class ModbusMasterProtocol : IConnectable, IDisposable
 			}
 			// Whole registers available; an odd trailing byte is dropped, e.g. 7 bytes give 3
 			// registers.
-			int dataLength = Math.Min((int)data[offset + 2], data.Length - offset - 3) / 2;
+			int dataLength = Math.Min(data[offset + 2], data.Length - offset - 3) / 2;
 			if (dataLength < reg_count)
 			{
        	UtilsLib.Log.Write(UtilsLib.LogType.DebugLevel2,

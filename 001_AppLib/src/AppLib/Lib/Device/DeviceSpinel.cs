@@ -68,8 +68,7 @@ namespace AppLib.Lib.Device
         public static int DeviceReset(SpinelProtocol spinel, int addr)
         {
             byte[] incoming;
-            int res = spinel.MasterSendAndReceive(addr, INST_RESET, null, out incoming);
-            return res;
+            return spinel.MasterSendAndReceive(addr, INST_RESET, null, out incoming);
         }
 
         public int DeviceReset()
@@ -81,8 +80,7 @@ namespace AppLib.Lib.Device
         public static int EnableConfig(SpinelProtocol spinel, int addr)
         {
             byte[] incoming;
-            int res = spinel.MasterSendAndReceive(addr, INST_ENABLE_CONF, null, out incoming);
-            return res;
+            return spinel.MasterSendAndReceive(addr, INST_ENABLE_CONF, null, out incoming);
         }
 
         public int EnableConfig()
@@ -111,8 +109,7 @@ namespace AppLib.Lib.Device
         {
             byte[] incoming;
             // Status is truncated to its low byte; values above 255 wrap.
-            int res = spinel.MasterSendAndReceive(addr, INST_SET_STATUS, new byte[] { (byte)status }, out incoming);
-            return res;
+            return spinel.MasterSendAndReceive(addr, INST_SET_STATUS, new byte[] { (byte)status }, out incoming);
         }
 
         public int SetStatus(int status)
@@ -153,8 +150,7 @@ namespace AppLib.Lib.Device
             byte[] param = new byte[1 + data.Length];
             param[0] = (byte)data_adr;
             Array.Copy(data, 0, param, 1, data.Length);
-            int res = spinel.MasterSendAndReceive(addr, INST_SET_USER_DATA, param, out incoming);
-            return res;
+            return spinel.MasterSendAndReceive(addr, INST_SET_USER_DATA, param, out incoming);
         }
 
         public int SetUserData(int data_adr, byte[] data)
@@ -264,8 +260,7 @@ namespace AppLib.Lib.Device
         public static int SetOutputs(SpinelProtocol spinel, int addr, params object[] outputs)
         {
             byte[] incoming;
-            int res = spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, out_list(new ByteBuffer(), outputs).ToArray(), out incoming);
-            return res;
+            return spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, out_list(new ByteBuffer(), outputs).ToArray(), out incoming);
         }
 
         public int SetOutputs(params object [] outputs)

@@ -29,8 +29,7 @@ namespace AppLib.Lib.Device
             // The output argument is not sent; the byte always addresses output 1, with 0x80
             // meaning on.
             byte[] param = new byte[]{(byte)(state ? 0x81 : 0x01)};
-            int res = spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, param, out incoming);
-            return res;
+            return spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, param, out incoming);
         }
 
        public int SetOutput(int output, bool state)

@@ -113,8 +113,7 @@ namespace AppLib.Lib.Device
 
         static public int PulseOutputs(SpinelProtocol spinel, int addr, int time, IList<OutputTimeout> outputs)
         {
-            OutputTimeout[] outa = outputs.ToArray();
-            return PulseOutputs(spinel, addr, time, outa);
+            return PulseOutputs(spinel, addr, time, outputs.ToArray());
         }
 
         public int PulseOutputs(int time, IList<OutputTimeout> outputs) { return PulseOutputs(Protocol, Address, time, outputs); }

@@ -29,7 +29,7 @@ namespace AppLib.Lib.Device
         //Předpokládaný dostupný protokol pro komunikaci
         public SpinelProtocol Protocol;
         //Adresa zařízení
-        public byte Address = 254;
+        public byte Address = SpinelProtocol.Address_Universal;
 
         public DeviceSpinel() {}
         public DeviceSpinel(SpinelProtocol protocol)

@@ -51,7 +51,7 @@ namespace AppLib.Lib.Device
                if (incoming.Length >= 8)
                    state = incoming[7] != 0;
                else
-                    res = 3;
+                    res = SpinelProtocol.ACK_INVALID_DATA;
            }
            return res;
        }
@@ -192,7 +192,7 @@ namespace AppLib.Lib.Device
            {
                counts_array = DecodeCounterMessage(incoming);
                if (counts_array == null)
-                   res = 3;
+                   res = SpinelProtocol.ACK_INVALID_DATA;
            }
            return res;
        }

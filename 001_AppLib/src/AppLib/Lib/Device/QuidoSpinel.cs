@@ -61,7 +61,7 @@ namespace AppLib.Lib.Device
             byte[] data;
             // Instruction 0x20 sets outputs. The reply data is not examined, so only the returned
             // error code reports the result.
-            return spinel.MasterSendAndReceive(addr, 0x20, out_list(new ByteBuffer(), outputs).ToArray(), out data);
+            return spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, out_list(new ByteBuffer(), outputs).ToArray(), out data);
         }
 
         public int SetOutputs(bool[] outputs) { return SetOutputs(Protocol, Address, outputs); }

@@ -190,7 +190,7 @@ namespace AppLib.Lib.Protocol.Spinel
 
 		private void log(byte[] data)
 		{
-			if (commLog || (data.Length >= 5 && logAddress == data[4]))
+			if (commLog || (data.Length >= 5 && logAddress == data[AddressPosition]))
 				Log.Write(LogType.COMMAND, data.ToHexadecimalString(' ', 0x100));
 		}
 
@@ -568,7 +568,7 @@ namespace AppLib.Lib.Protocol.Spinel
 					// waiting for a reply.
 					if (addr == Address_Broadcast)
 						addr = 0x25; // '%';
-					else if (addr == 0xfe)
+					else if (addr == Address_Universal)
 						addr = 0x24; // '$';
 					SendPacket(Encoding.ASCII.GetBytes($"*B{(char)addr}{command}\r"));
 

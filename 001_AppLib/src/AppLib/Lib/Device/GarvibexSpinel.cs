@@ -29,8 +29,7 @@ namespace AppLib.Lib.Device
             // The output argument is not sent; the byte always addresses output 1, with 0x80
             // meaning on.
             byte[] param = new byte[]{(byte)(state ? 0x81 : 0x01)};
-            int res = spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, param, out incoming);
-            return res;
+            return spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, param, out incoming);
         }
 
        public int SetOutput(int output, bool state)
@@ -52,7 +51,7 @@ namespace AppLib.Lib.Device
                if (incoming.Length >= 8)
                    state = incoming[7] != 0;
                else
-                    res = 3;
+                    res = SpinelProtocol.ACK_INVALID_DATA;
            }
            return res;
        }
@@ -193,7 +192,7 @@ namespace AppLib.Lib.Device
            {
                counts_array = DecodeCounterMessage(incoming);
                if (counts_array == null)
-                   res = 3;
+                   res = SpinelProtocol.ACK_INVALID_DATA;
            }
            return res;
        }
@@ -228,20 +227,20 @@ namespace AppLib.Lib.Device
                // value text. A 61-byte payload gives 2 values, and trailing bytes beyond whole
                // records are ignored.
                int count = (bb.Count -1) / 30;
-               int si = (int)bb.Read_Byte();
+               int si = bb.Read_Byte();
                values = new SensorValue[count];
                for (int i = 0; i < count; i++)
                {
                    SensorValue item = new SensorValue();
                    item.SensorNumber = si;
-                   item.ValueNumber = (int)bb.Read_Byte();
-                   item.Type = (int)bb.Read_Byte();
-                   item.Status = (int)bb.Read_Byte();
-                   item.Unit = (int)bb.Read_Byte();
+                   item.ValueNumber = bb.Read_Byte();
+                   item.Type = bb.Read_Byte();
+                   item.Status = bb.Read_Byte();
+                   item.Unit = bb.Read_Byte();
                    item.UnitText = bb.Read_String(10, Encoding.UTF8);
                    // Both numeric fields are big-endian, unlike the counter reply, which uses the
                    // default byte order of Read_UInt32 and Read_Single.
-                   item.ValueInt = (int)bb.Read_Int16_BE();
+                   item.ValueInt = bb.Read_Int16_BE();
                    item.Value =  bb.Read_Single_BE();
                    item.ValueText = bb.Read_String(10, Encoding.UTF8);
                    values[i] = item;

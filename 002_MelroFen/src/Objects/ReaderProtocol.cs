@@ -17,7 +17,7 @@ namespace MelroFen.Objects
         public const int DefaultPort = 65534;
 
         private Communication CommInterface;
-        private AesCrypto Entryptor = null;
+        private AesCrypto Encryptor = null;
         private AesCrypto Decryptor = null;
         private byte[] AesKey = null;
 
@@ -84,13 +84,13 @@ namespace MelroFen.Objects
             {
                 if (AesKey != null)
                 {
-                    Entryptor = new AesCBC(AesKey, null, 128);
-                    Decryptor = new AesCBC(AesKey, Entryptor.InitVector, 128);
-                    CommInterface.Transmit(Entryptor.InitVector);
+                    Encryptor = new AesCBC(AesKey, null, 128);
+                    Decryptor = new AesCBC(AesKey, Encryptor.InitVector, 128);
+                    CommInterface.Transmit(Encryptor.InitVector);
                 }
                 else
                 {
-                    Entryptor = null;
+                    Encryptor = null;
                     Decryptor = null;
                 }
                 r = true;
@@ -170,8 +170,8 @@ namespace MelroFen.Objects
             buffer[l] = (byte)~sum;
             buffer[l + 1] = (byte)'\r';
 
-            if (Entryptor != null)
-                Entryptor.Encode(buffer);
+            if (Encryptor != null)
+                Encryptor.Encode(buffer);
             CommInterface.Transmit(buffer);
         }
 

@@ -153,7 +153,7 @@ namespace MelroFen
             Title = Lib.AppTitle() + " - " + Path.GetFileNameWithoutExtension(fname);
         }
 
-        private ReaderData OpenFile(string fname, bool not_found_meeesage)
+        private ReaderData OpenFile(string fname, bool not_found_message)
         {
             ReaderData ret = null;
 
@@ -174,7 +174,7 @@ namespace MelroFen
                 // The error is shown unless the file is simply missing and the caller asked not to
                 // report that. At startup, a missing file therefore falls back to empty data
                 // silently.
-                if (!((ex is FileNotFoundException || ex is DirectoryNotFoundException) & !not_found_meeesage))
+                if (!((ex is FileNotFoundException || ex is DirectoryNotFoundException) & !not_found_message))
                     Msg.Error(Lib.LStr("Soubor nelze otevřít") + "\r\n" + Lib.LStr("Chyba:") + "\r\n" + ex.Message);
             }
 

@@ -88,7 +88,7 @@ namespace MelroFen
         public App()
         {
             AppLib.AppLib.Init();
-            Log.LogMode = (LogType)0xFFFF;
+            Log.LogMode = LogType.Level_All;
 
             string culture = Lib.GetCulture(null);
             // Texts are merged into the application resources before the main window is created,

@@ -78,9 +78,8 @@ namespace MelroFen
         {
             // The reader holds at most 200 cards. With 190 cards in the list, 10 positions are
             // free, and that count already shows in the error colour because it must be above 10.
-            const int max_num = 200;
             string format = Lib.LStr("# volných pozic");
-            int free = max_num - Database.Count;
+            int free = CardList.MAX_CARD_COUNT - Database.Count;
 
             freeCards.Text = string.Format(format, free);
             // If the brush resource cannot be found, the text keeps its current colour and no
@@ -255,7 +254,7 @@ namespace MelroFen
             {
                 // Any current connection is closed before a new protocol object replaces it.
                 btnDisconnect_Click(null, null);
-                Protocol = new ReaderProtocol(String.Format("provider=TCP_CLIENT;port=65534;host={0}", ip));
+                Protocol = new ReaderProtocol(String.Format("provider=TCP_CLIENT;port={0};host={1}", ReaderProtocol.DefaultPort, ip));
 
                 // A key is used only when it is exactly 16 characters long. Each character becomes
                 // one byte from its low 8 bits, e.g. 'A' becomes 0x41. Any other length sets no

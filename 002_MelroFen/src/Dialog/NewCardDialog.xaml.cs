@@ -96,9 +96,9 @@ namespace MelroFen.Dialog
          // add new card
 
          // max 200 cards allowed
-         if (MainWnd.Database.Count() >= 200)
+         if (MainWnd.Database.Count() >= CardList.MAX_CARD_COUNT)
          {
-            Msg.Error(this, String.Format(App.LStr("Více karet se nevejde"), 200));
+            Msg.Error(this, String.Format(App.LStr("Více karet se nevejde"), CardList.MAX_CARD_COUNT));
             return false;
          }
 

@@ -123,7 +123,7 @@ namespace MelroFen.Objects
                 try
                 {
                     if (Connect())
-                        if (GetCard(1) != null)
+                        if (GetCard(CardList.FIRST_CARD_INDEX) != null)
                             r = true;
                 }
                 catch (Exception ex)
@@ -290,7 +290,7 @@ namespace MelroFen.Objects
             try
             {
                 CardList list = new CardList();
-                for (int i = 1; i <= CardList.LAST_CARD_INDEX; i++)
+                for (int i = CardList.FIRST_CARD_INDEX; i <= CardList.LAST_CARD_INDEX; i++)
                 {
                     // A card that is not read fails the whole download, as in DownloadCards.
                     var card = GetCard(i);
@@ -467,9 +467,9 @@ namespace MelroFen.Objects
                 try
                 {
                     CardList list = new CardList();
-                    for (int i = 1; i <= CardList.LAST_CARD_INDEX; i++)
+                    for (int i = CardList.FIRST_CARD_INDEX; i <= CardList.LAST_CARD_INDEX; i++)
                     {
-                        w.SetProgress(1, CardList.LAST_CARD_INDEX, i, false);
+                        w.SetProgress(CardList.FIRST_CARD_INDEX, CardList.LAST_CARD_INDEX, i, false);
                         if (w.Aborting)
                             return null;
                         var card = this.GetCard(i);
@@ -517,9 +517,9 @@ namespace MelroFen.Objects
                 try
                 {
                     CardInfo zero = new CardInfo();
-                    for (int i = 1; i <= CardList.LAST_CARD_INDEX; i++)
+                    for (int i = CardList.FIRST_CARD_INDEX; i <= CardList.LAST_CARD_INDEX; i++)
                     {
-                        w.SetProgress(1, CardList.LAST_CARD_INDEX, i, false);
+                        w.SetProgress(CardList.FIRST_CARD_INDEX, CardList.LAST_CARD_INDEX, i, false);
                         if (w.Aborting)
                             return false;
 

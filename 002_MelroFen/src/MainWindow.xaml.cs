@@ -465,7 +465,6 @@ namespace MelroFen
             // Connect returns true only with a non-null Protocol, so Protocol can be used below.
             if (Protocol != null || Connect())
             {
-                CardList discardlist;
                 // A failed download yields null and the synchronisation stops.
                 CardList cardlist = Protocol.DownloadCards(this)?.RemoveUnused()?.SetRecordIds();
 
@@ -484,9 +483,7 @@ namespace MelroFen
 
                     // Reassigning a copy rebinds the grid and reapplies the main-list flags and
                     // free count, even when the dialog returned no database.
-                    CardList clone = new CardList(Database);
-
-                    Database = clone;
+                    Database = new CardList(Database);
 
                     CardsView.Grid_ViewMode = CardGrid.ViewMode.Normal;
 

@@ -60,8 +60,7 @@ namespace MelroFen.Dialog
          int bits_len = BitsLen();
          // Rounds up to whole bytes: 26 bits gives (26 + 7) / 8 = 4 bytes, so 8 hex digits. An
          // empty or unparsable bits field gives 0 bytes.
-         int fullBytes = (bits_len + 7)/8;
-         return fullBytes;
+         return (bits_len + 7)/8;
       }
 
       private void validateCardNumber()

@@ -190,7 +190,6 @@ namespace MelroFen.Objects
 
         public CardInfo FindByNumber(CardInfo find_card)
         {
-            var hn = find_card.HexNumber;
             var list = from c in this
                        where find_card.HexNumber == c.HexNumber
                        select c;

@@ -46,7 +46,7 @@ namespace MelroFen.Dialog
 
          // Keeps read cards whose Data matches no database card, oldest first. Each card is
          // compared with the whole database.
-         var w2 = last_cards.Where((c1) =>  database.Any((c2) =>
+         var unknown_cards = last_cards.Where((c1) =>  database.Any((c2) =>
          {
             return c2.Data.SequenceEqual((c1.Data));
 
@@ -55,16 +55,16 @@ namespace MelroFen.Dialog
          // --- v novem seznamu najdu prvek ktery neni v puvodnim
 
          CardList list = new CardList();
-         foreach (var  w in w2 )
+         foreach (var  card in unknown_cards )
          {
-            list.Add(w);
+            list.Add(card);
          }
 
          // count difference against shown list must be 0
-         int count2 = list.Count - NewCards.Count;
+         int count_diff = list.Count - NewCards.Count;
          // The grid is rebound only when the count or some card's Data differs in order. An
          // unchanged list keeps the current ItemsSource.
-         if (count2 != 0)
+         if (count_diff != 0)
          {
             set_list(list);
             return;
@@ -104,9 +104,9 @@ namespace MelroFen.Dialog
 
          // The new card is added to a copy sorted by id, then record ids are renumbered and the
          // list is assigned back to MainWnd.Database.
-         var ck = new CardList(MainWnd.Database).SortById();
-         ck.Add(card);
-         MainWnd.Database = ck.SetRecordIds();
+         var database = new CardList(MainWnd.Database).SortById();
+         database.Add(card);
+         MainWnd.Database = database.SetRecordIds();
 
          return true;
       }

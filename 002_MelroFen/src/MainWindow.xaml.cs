@@ -78,9 +78,8 @@ namespace MelroFen
         {
             // The reader holds at most 200 cards. With 190 cards in the list, 10 positions are
             // free, and that count already shows in the error colour because it must be above 10.
-            const int max_num = 200;
             string format = Lib.LStr("# volných pozic");
-            int free = max_num - Database.Count;
+            int free = CardList.MAX_CARD_COUNT - Database.Count;
 
             freeCards.Text = string.Format(format, free);
             // If the brush resource cannot be found, the text keeps its current colour and no
@@ -153,7 +152,7 @@ namespace MelroFen
             Title = Lib.AppTitle() + " - " + Path.GetFileNameWithoutExtension(fname);
         }
 
-        private ReaderData OpenFile(string fname, bool not_found_meeesage)
+        private ReaderData OpenFile(string fname, bool not_found_message)
         {
             ReaderData ret = null;
 
@@ -174,7 +173,7 @@ namespace MelroFen
                 // The error is shown unless the file is simply missing and the caller asked not to
                 // report that. At startup, a missing file therefore falls back to empty data
                 // silently.
-                if (!((ex is FileNotFoundException || ex is DirectoryNotFoundException) & !not_found_meeesage))
+                if (!((ex is FileNotFoundException || ex is DirectoryNotFoundException) & !not_found_message))
                     Msg.Error(Lib.LStr("Soubor nelze otevřít") + "\r\n" + Lib.LStr("Chyba:") + "\r\n" + ex.Message);
             }
 
@@ -255,7 +254,7 @@ namespace MelroFen
             {
                 // Any current connection is closed before a new protocol object replaces it.
                 btnDisconnect_Click(null, null);
-                Protocol = new ReaderProtocol(String.Format("provider=TCP_CLIENT;port=65534;host={0}", ip));
+                Protocol = new ReaderProtocol(String.Format("provider=TCP_CLIENT;port={0};host={1}", ReaderProtocol.DefaultPort, ip));
 
                 // A key is used only when it is exactly 16 characters long. Each character becomes
                 // one byte from its low 8 bits, e.g. 'A' becomes 0x41. Any other length sets no
@@ -466,7 +465,6 @@ namespace MelroFen
             // Connect returns true only with a non-null Protocol, so Protocol can be used below.
             if (Protocol != null || Connect())
             {
-                CardList discardlist;
                 // A failed download yields null and the synchronisation stops.
                 CardList cardlist = Protocol.DownloadCards(this)?.RemoveUnused()?.SetRecordIds();
 
@@ -485,9 +483,7 @@ namespace MelroFen
 
                     // Reassigning a copy rebinds the grid and reapplies the main-list flags and
                     // free count, even when the dialog returned no database.
-                    CardList clone = new CardList(Database);
-
-                    Database = clone;
+                    Database = new CardList(Database);
 
                     CardsView.Grid_ViewMode = CardGrid.ViewMode.Normal;
 

@@ -17,7 +17,7 @@ namespace MelroFen.Objects
         public const int DefaultPort = 65534;
 
         private Communication CommInterface;
-        private AesCrypto Entryptor = null;
+        private AesCrypto Encryptor = null;
         private AesCrypto Decryptor = null;
         private byte[] AesKey = null;
 
@@ -84,13 +84,13 @@ namespace MelroFen.Objects
             {
                 if (AesKey != null)
                 {
-                    Entryptor = new AesCBC(AesKey, null, 128);
-                    Decryptor = new AesCBC(AesKey, Entryptor.InitVector, 128);
-                    CommInterface.Transmit(Entryptor.InitVector);
+                    Encryptor = new AesCBC(AesKey, null, 128);
+                    Decryptor = new AesCBC(AesKey, Encryptor.InitVector, 128);
+                    CommInterface.Transmit(Encryptor.InitVector);
                 }
                 else
                 {
-                    Entryptor = null;
+                    Encryptor = null;
                     Decryptor = null;
                 }
                 r = true;
@@ -123,7 +123,7 @@ namespace MelroFen.Objects
                 try
                 {
                     if (Connect())
-                        if (GetCard(1) != null)
+                        if (GetCard(CardList.FIRST_CARD_INDEX) != null)
                             r = true;
                 }
                 catch (Exception ex)
@@ -170,8 +170,8 @@ namespace MelroFen.Objects
             buffer[l] = (byte)~sum;
             buffer[l + 1] = (byte)'\r';
 
-            if (Entryptor != null)
-                Entryptor.Encode(buffer);
+            if (Encryptor != null)
+                Encryptor.Encode(buffer);
             CommInterface.Transmit(buffer);
         }
 
@@ -290,7 +290,7 @@ namespace MelroFen.Objects
             try
             {
                 CardList list = new CardList();
-                for (int i = 1; i <= CardList.LAST_CARD_INDEX; i++)
+                for (int i = CardList.FIRST_CARD_INDEX; i <= CardList.LAST_CARD_INDEX; i++)
                 {
                     // A card that is not read fails the whole download, as in DownloadCards.
                     var card = GetCard(i);
@@ -467,9 +467,9 @@ namespace MelroFen.Objects
                 try
                 {
                     CardList list = new CardList();
-                    for (int i = 1; i <= CardList.LAST_CARD_INDEX; i++)
+                    for (int i = CardList.FIRST_CARD_INDEX; i <= CardList.LAST_CARD_INDEX; i++)
                     {
-                        w.SetProgress(1, CardList.LAST_CARD_INDEX, i, false);
+                        w.SetProgress(CardList.FIRST_CARD_INDEX, CardList.LAST_CARD_INDEX, i, false);
                         if (w.Aborting)
                             return null;
                         var card = this.GetCard(i);
@@ -517,9 +517,9 @@ namespace MelroFen.Objects
                 try
                 {
                     CardInfo zero = new CardInfo();
-                    for (int i = 1; i <= CardList.LAST_CARD_INDEX; i++)
+                    for (int i = CardList.FIRST_CARD_INDEX; i <= CardList.LAST_CARD_INDEX; i++)
                     {
-                        w.SetProgress(1, CardList.LAST_CARD_INDEX, i, false);
+                        w.SetProgress(CardList.FIRST_CARD_INDEX, CardList.LAST_CARD_INDEX, i, false);
                         if (w.Aborting)
                             return false;
 
